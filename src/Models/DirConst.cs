@@ -1,0 +1,15 @@
+namespace Aldabex.PollStudio.Models
+{
+    /// <summary>
+    /// Folder names under the base directory. TranslationDAL writes "Temp" as a literal rather than
+    /// using TEMP.
+    /// </summary>
+    public static class DirConst
+    {
+
+        public const string REPORTS = "Reports";
+        public const string TEMP = "Temp";
+        public const string PROJECT_FILES = "ProjectAssets";
+        public const string RESPONSE_FILES = "ResponseFiles";
+    }
+}
