@@ -46,6 +46,12 @@ namespace Aldabex.PollStudio.DAL
             return result;
         }
 
+        public BsonDocument GetDetailsByUid(string uid)
+        {
+            var cond = Builders<BsonDocument>.Filter.Eq("sys_uid", uid);
+            return Collection.Find(cond).FirstOrDefault();
+        }
+
         public int Delete(int[] ids, string transId)
         {
             // Deleted records are moved into a parallel "DataDeleted" collection rather than
@@ -801,7 +807,7 @@ namespace Aldabex.PollStudio.DAL
                                 // saved as 42.0. Anything else is kept as trimmed text.
                                 bool p = float.TryParse(val, out var n);
                                 if (val != null)
-                                    data.Add(new BsonElement(MongoDbUtil.FormatColumnName(col), p ? Convert.ToDouble(val) : val.ToString().Trim()));
+                                    data.Add(new BsonElement(MongoDbUtil.FormatColumnName(col), p ? (BsonValue)Convert.ToDouble(val) : val.ToString().Trim()));
                             }
                         }
                         dataList.Add(data);

@@ -34,24 +34,24 @@ namespace Aldabex.PollStudio.DAL
             Collection = MongoDbUtil.GetCollection<VariableLabel>(CollectionName, surveyCode);
             SysVars = new List<SysVar>
             {
-                new SysVar("sys_resp_id", "Respondent Id", SpssType.Numeric, false),
-                new SysVar("sys_uid", "Unique Identifier", SpssType.Text, false),
-                new SysVar("sys_survey_status", "Survey Status", SpssType.Numeric, false),
-                new SysVar("sys_version", "Version", SpssType.Numeric, false),
-                new SysVar("sys_start_device", "Device Start DateTime", SpssType.Date, false),
-                new SysVar("sys_end_device", "Device End DateTime", SpssType.Date, false),
-                new SysVar("sys_start_date", "Device Start Date", SpssType.Date, false),
-                new SysVar("sys_end_date", "Device End Date", SpssType.Date, false),
-                new SysVar("sys_start_time", "Device Start Time", SpssType.Date, false),
-                new SysVar("sys_end_time", "Device End Time", SpssType.Date, false),
-                new SysVar("sys_elapsed_time", "Length Of Interview", SpssType.Text, false),
-                new SysVar("sys_language", "Language", SpssType.Text, false),
-                new SysVar("sys_user_id", "User Id", SpssType.Text,true),
-                new SysVar("sys_last_quest", "Last Attempted Question", SpssType.Text,true),
-                new SysVar("sys_disp", "Disposition Code", SpssType.Numeric, true),
-                new SysVar("sys_restart_server", "Survey Restart Time- Server", SpssType.Date,true),
-                new SysVar("sys_close_server", "Survey Close Time- Server", SpssType.Date,true),
-                new SysVar("sys_synced_server", "Server Sync Date", SpssType.Date,true)
+                new SysVar("sys_resp_id", "Respondent Id", VariableTypeConst.NUMERIC, false),
+                new SysVar("sys_uid", "Unique Identifier", VariableTypeConst.TEXT, false),
+                new SysVar("sys_survey_status", "Survey Status", VariableTypeConst.NUMERIC, false),
+                new SysVar("sys_version", "Version", VariableTypeConst.NUMERIC, false),
+                new SysVar("sys_start_device", "Device Start DateTime", VariableTypeConst.DATE, false),
+                new SysVar("sys_end_device", "Device End DateTime", VariableTypeConst.DATE, false),
+                new SysVar("sys_start_date", "Device Start Date", VariableTypeConst.DATE, false),
+                new SysVar("sys_end_date", "Device End Date", VariableTypeConst.DATE, false),
+                new SysVar("sys_start_time", "Device Start Time", VariableTypeConst.DATE, false),
+                new SysVar("sys_end_time", "Device End Time", VariableTypeConst.DATE, false),
+                new SysVar("sys_elapsed_time", "Length Of Interview", VariableTypeConst.TEXT, false),
+                new SysVar("sys_language", "Language", VariableTypeConst.TEXT, false),
+                new SysVar("sys_user_id", "User Id", VariableTypeConst.TEXT,true),
+                new SysVar("sys_last_quest", "Last Attempted Question", VariableTypeConst.TEXT,true),
+                new SysVar("sys_disp", "Disposition Code", VariableTypeConst.NUMERIC, true),
+                new SysVar("sys_restart_server", "Survey Restart Time- Server", VariableTypeConst.DATE,true),
+                new SysVar("sys_close_server", "Survey Close Time- Server", VariableTypeConst.DATE,true),
+                new SysVar("sys_synced_server", "Server Sync Date", VariableTypeConst.DATE,true)
             };
 
 
@@ -217,16 +217,16 @@ namespace Aldabex.PollStudio.DAL
             // This condition must match the one in GetPossibleVariables that decides between one
             // variable per sub-question and one per cell. When the two differ, the names no longer
             // match the variables that are built. Dropdown single selects fall to the cell form.
-            if ((subQuest.Type == QuestionTypeConst.SingleSelect && subQuest.Mode != QuestionModeConst.DropDown) ||
-                quest.Mode == QuestionModeConst.DragDrop ||
-                quest.Mode == QuestionModeConst.Slider ||
-                quest.Mode == QuestionModeConst.ConstantSumKnob
+            if ((subQuest.Type == QuestionTypeConst.SINGLESELECT && subQuest.Mode != QuestionModeConst.DROPDOWN) ||
+                quest.Mode == QuestionModeConst.DRAGDROP ||
+                quest.Mode == QuestionModeConst.SLIDER ||
+                quest.Mode == QuestionModeConst.CONSTANTSUMKNOB
                 )
-                variableCode = quest.Code + "_" + (quest.Direction == QuestionDirectionConst.Row ? "r" : "c") + subQuest.Code;
+                variableCode = quest.Code + "_" + (quest.Direction == GridQuestionDirectionConst.ROW ? "r" : "c") + subQuest.Code;
             else
             {
-                var r = quest.Direction == QuestionDirectionConst.Row ? subQuest.Code : ansCode;
-                var c = quest.Direction == QuestionDirectionConst.Row ? ansCode : subQuest.Code;
+                var r = quest.Direction == GridQuestionDirectionConst.ROW ? subQuest.Code : ansCode;
+                var c = quest.Direction == GridQuestionDirectionConst.ROW ? ansCode : subQuest.Code;
                 // Cell names always put the row before the column, for example "Q5_r3_c2",
                 // whichever way the grid runs.
                 variableCode = quest.Code + "_r" + r + "_c" + c;
@@ -300,7 +300,7 @@ namespace Aldabex.PollStudio.DAL
             var modes = typeof(QuestionModeConst).GetFields().Select(x => x.GetValue(x.Name).ToString()).ToList();
             foreach (var quest in questions)
             {
-                if (quest.Type == QuestionTypeConst.Instruction) continue;
+                if (quest.Type == QuestionTypeConst.INSTRUCTION) continue;
 
                 if (string.IsNullOrEmpty(quest.Code))
                 {
@@ -328,13 +328,13 @@ namespace Aldabex.PollStudio.DAL
                 if (quest.Columns != null)
                     ValidateChoiceRowAndColumns(quest.Code, "Columns", quest.Columns);
 
-                if (quest.Type == QuestionTypeConst.OpenEnd || quest.Type == QuestionTypeConst.SingleSelect)
+                if (quest.Type == QuestionTypeConst.OPENEND || quest.Type == QuestionTypeConst.SINGLESELECT)
                 {
                     string type = GetVariableType(quest.Type, quest.Mode);
                     // When Max is not given, the width defaults to 3000.
                     VariableLabel varLabel = AddVariableToList(list, quest.Code, quest.Text, quest.Text, type, quest.Code, quest.Quota, quest.Max ?? 3000);
 
-                    if (quest.Type == QuestionTypeConst.SingleSelect)
+                    if (quest.Type == QuestionTypeConst.SINGLESELECT)
                     {
                         // Header choices get no value label, but their Quota and Other flags are
                         // still acted on below.
@@ -356,7 +356,7 @@ namespace Aldabex.PollStudio.DAL
 
                             if (choice.Other == true)
                             {
-                                AddVariableToList(list, quest.Code + "_other", quest.Text + " - Verbtim", "Verbtim::" + quest.Text, QuestionTypeConst.OpenEnd, quest.Code, null, quest.Max ?? 100);
+                                AddVariableToList(list, quest.Code + "_other", quest.Text + " - Verbtim", "Verbtim::" + quest.Text, QuestionTypeConst.OPENEND, quest.Code, null, quest.Max ?? 100);
                             }
                         });
 
@@ -367,11 +367,11 @@ namespace Aldabex.PollStudio.DAL
                             throw new CustomException("Duplicate Choices " + duplicates.ToCsv() + " in question " + quest.Code, null, _surveyCode);
                     }
                 }
-                else if (quest.Type == QuestionTypeConst.HotSpot || quest.Type == QuestionTypeConst.Image)
+                else if (quest.Type == QuestionTypeConst.HOTSPOT || quest.Type == QuestionTypeConst.IMAGE)
                 {
                     AddVariableToList(list, quest.Code, quest.Text, quest.Text, "Text", quest.Code);
                 }
-                else if (quest.Type == QuestionTypeConst.MultiSelect || quest.Type == QuestionTypeConst.Ranking)
+                else if (quest.Type == QuestionTypeConst.MULTISELECT || quest.Type == QuestionTypeConst.RANKING)
                 {
                     foreach (ChoiceRowCol choice in quest.Choices)
                     {
@@ -381,14 +381,14 @@ namespace Aldabex.PollStudio.DAL
                             AddValueLabel(varLabel, "1", "Yes");
                             AddValueLabel(varLabel, "0", "No");
 
-                            if (quest.Type == QuestionTypeConst.MultiSelect && choice.Other == true)
+                            if (quest.Type == QuestionTypeConst.MULTISELECT && choice.Other == true)
                             {
                                 AddVariableToList(list, quest.Code + "_" + choice.Code + "_other", choice.Text + "-Verbtim", "Verbtim::" + choice.Text + "::" + quest.Text, "Text", quest.Code, null, choice.Max ?? 100);
                             }
                         }
                     }
                 }
-                else if (quest.Type == QuestionTypeConst.Grid || quest.Type == QuestionTypeConst.DartBoard)
+                else if (quest.Type == QuestionTypeConst.GRID || quest.Type == QuestionTypeConst.DARTBOARD)
                 {
                     var duplicates = quest.Rows.AsEnumerable().GroupBy(q => q.Code).Where(gr => gr.Count() > 1).Select(x => x.Key);
                     if (duplicates.Count() > 0)
@@ -401,32 +401,32 @@ namespace Aldabex.PollStudio.DAL
                     // A dartboard is always built row-wise, whatever Direction the definition
                     // gives. The change is written back into the question object, so QuestionDAL
                     // later saves Direction as Row.
-                    if (quest.Type == QuestionTypeConst.DartBoard)
-                        quest.Direction = QuestionDirectionConst.Row;
+                    if (quest.Type == QuestionTypeConst.DARTBOARD)
+                        quest.Direction = GridQuestionDirectionConst.ROW;
 
-                    List<ChoiceRowCol> subQuestions = quest.Direction == QuestionDirectionConst.Row ? quest.Rows : quest.Columns;
-                    var answers = (quest.Direction == QuestionDirectionConst.Row) ? quest.Columns : quest.Rows;
+                    List<ChoiceRowCol> subQuestions = quest.Direction == GridQuestionDirectionConst.ROW ? quest.Rows : quest.Columns;
+                    var answers = (quest.Direction == GridQuestionDirectionConst.ROW) ? quest.Columns : quest.Rows;
                     subQuestions.ForEach(obj =>
                     {
                         // Drag-drop, slider, knob and constant-sum grids build their variables
                         // from the grid itself, so their sub-questions may have no Type or Mode of
                         // their own.
-                        if (string.IsNullOrEmpty(obj.Type) && quest.Mode != QuestionModeConst.DragDrop && quest.Mode != QuestionModeConst.DragDropOld && quest.Mode != QuestionModeConst.Slider && quest.Mode != QuestionModeConst.ConstantSumKnob && quest.Mode != QuestionModeConst.ConstantSum)
+                        if (string.IsNullOrEmpty(obj.Type) && quest.Mode != QuestionModeConst.DRAGDROP && quest.Mode != QuestionModeConst.DRAGDROPOLD && quest.Mode != QuestionModeConst.SLIDER && quest.Mode != QuestionModeConst.CONSTANTSUMKNOB && quest.Mode != QuestionModeConst.CONSTANTSUM)
                             throw new CustomException("Please mention Type in Sub Question Code " + obj.Code + " of Question: " + quest.Code, null, _surveyCode);
 
-                        if (!types.Any(x => x == obj.Type) && quest.Mode != QuestionModeConst.DragDrop && quest.Mode != QuestionModeConst.DragDropOld && quest.Mode != QuestionModeConst.Slider && quest.Mode != QuestionModeConst.ConstantSumKnob && quest.Mode != QuestionModeConst.ConstantSum)
+                        if (!types.Any(x => x == obj.Type) && quest.Mode != QuestionModeConst.DRAGDROP && quest.Mode != QuestionModeConst.DRAGDROPOLD && quest.Mode != QuestionModeConst.SLIDER && quest.Mode != QuestionModeConst.CONSTANTSUMKNOB && quest.Mode != QuestionModeConst.CONSTANTSUM)
                             throw new CustomException("Invalid Question Type: " + obj.Type, null, _surveyCode);
-                        if (obj.Mode != null && !modes.Any(x => x == obj.Mode) && quest.Mode != QuestionModeConst.DragDrop && quest.Mode != QuestionModeConst.DragDropOld && quest.Mode != QuestionModeConst.Slider && quest.Mode != QuestionModeConst.ConstantSumKnob && quest.Mode != QuestionModeConst.ConstantSum)
+                        if (obj.Mode != null && !modes.Any(x => x == obj.Mode) && quest.Mode != QuestionModeConst.DRAGDROP && quest.Mode != QuestionModeConst.DRAGDROPOLD && quest.Mode != QuestionModeConst.SLIDER && quest.Mode != QuestionModeConst.CONSTANTSUMKNOB && quest.Mode != QuestionModeConst.CONSTANTSUM)
                             throw new CustomException("Invalid Question Mode: " + obj.Mode, null, _surveyCode);
 
                         // A sub-question gets one variable whose answers become value labels when
                         // it is a non-dropdown single select or the grid mode forces one value per
                         // row or column. Every other case gets one variable per answer cell.
-                        if ((obj.Type == QuestionTypeConst.SingleSelect && obj.Mode != QuestionModeConst.DropDown) ||
-                            quest.Mode == QuestionModeConst.DragDrop ||
-                            quest.Mode == QuestionModeConst.DragDropOld ||
-                            quest.Mode == QuestionModeConst.Slider ||
-                            quest.Mode == QuestionModeConst.ConstantSumKnob)
+                        if ((obj.Type == QuestionTypeConst.SINGLESELECT && obj.Mode != QuestionModeConst.DROPDOWN) ||
+                            quest.Mode == QuestionModeConst.DRAGDROP ||
+                            quest.Mode == QuestionModeConst.DRAGDROPOLD ||
+                            quest.Mode == QuestionModeConst.SLIDER ||
+                            quest.Mode == QuestionModeConst.CONSTANTSUMKNOB)
                         {
                             string variableCode = GetVariableCodeGrid(quest, obj);
                             VariableLabel varLabel = AddVariableToList(list, variableCode, obj.Text, obj.Text + "::" + quest.Text, "Numeric", quest.Code, obj.Quota);
@@ -441,7 +441,7 @@ namespace Aldabex.PollStudio.DAL
                                 string label;
                                 string spssLabel;
                                 var type = GetVariableType(obj.Type, obj.Mode);
-                                if (quest.Direction == QuestionDirectionConst.Row)
+                                if (quest.Direction == GridQuestionDirectionConst.ROW)
                                 {
                                     string l = obj.Text ?? obj.Code;
                                     label = l;
@@ -462,12 +462,12 @@ namespace Aldabex.PollStudio.DAL
                                 // lookup throws.
                                 VariableLabel varLabel = AddVariableToList(list, variableCode, label, spssLabel + "::" + quest.Text, type, quest.Code, obj.Cells?[j].Quota, obj.Cells?[j].Max ?? 100);
 
-                                if (obj.Type == QuestionTypeConst.MultiSelect)
+                                if (obj.Type == QuestionTypeConst.MULTISELECT)
                                 {
                                     AddValueLabel(varLabel, "1", "Yes");
                                     AddValueLabel(varLabel, "0", "No");
                                 }
-                                else if (obj.Type == QuestionTypeConst.SingleSelect && obj.Mode == QuestionModeConst.DropDown)
+                                else if (obj.Type == QuestionTypeConst.SINGLESELECT && obj.Mode == QuestionModeConst.DROPDOWN)
                                 {
                                     obj.Choices.ForEach(choice => AddValueLabel(varLabel, choice.Code, choice.Text, choice.Quota));
                                 }
@@ -482,20 +482,20 @@ namespace Aldabex.PollStudio.DAL
 
         public string GetVariableType(string type, string mode)
         {
-            if (type == QuestionTypeConst.OpenEnd)
+            if (type == QuestionTypeConst.OPENEND)
             {
-                if (mode == QuestionModeConst.Numeric || mode == QuestionModeConst.PlusMinus || mode == QuestionModeConst.Scroll || mode == QuestionModeConst.ConstantSum)
-                    return SpssType.Numeric;
-                else if (mode == QuestionModeConst.Date || mode == QuestionModeConst.DateTime)
-                    return SpssType.Date;
+                if (mode == QuestionModeConst.NUMERIC || mode == QuestionModeConst.PLUSMINUS || mode == QuestionModeConst.SCROLL || mode == QuestionModeConst.CONSTANTSUM)
+                    return VariableTypeConst.NUMERIC;
+                else if (mode == QuestionModeConst.DATE || mode == QuestionModeConst.DATETIME)
+                    return VariableTypeConst.DATE;
                 else
-                    return SpssType.Text;
+                    return VariableTypeConst.TEXT;
             }
-            else if (type == QuestionTypeConst.SingleSelect || type == QuestionTypeConst.MultiSelect)
+            else if (type == QuestionTypeConst.SINGLESELECT || type == QuestionTypeConst.MULTISELECT)
             {
-                return SpssType.Numeric;
+                return VariableTypeConst.NUMERIC;
             }
-            return SpssType.Text;
+            return VariableTypeConst.TEXT;
         }
 
         public void UpdateSchema(Questionnaire questionnaire)

@@ -8,7 +8,6 @@ using Aldabex.PollStudio.Models;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
-using Aldabex.PollStudio.Enums;
 using SpssLib.SpssDataset;
 
 namespace PollStudioHelpers.Helpers
