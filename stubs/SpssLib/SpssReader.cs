@@ -40,7 +40,7 @@ namespace SpssLib.DataReader
             _reader = new BinaryReader(stream, SavFormat.Encoding, true);
             if (SavFormat.Encoding.GetString(_reader.ReadBytes(4)) != "$FL2")
                 throw new InvalidDataException("Not an SPSS system file");
-            _reader.ReadBytes(64);
+            _reader.ReadBytes(60 + 4 + 4);
             if (_reader.ReadInt32() != 0)
                 throw new NotSupportedException("Only uncompressed system files are read");
             _reader.ReadInt32();
