@@ -113,7 +113,7 @@ namespace Aldabex.PollStudio.DAL
 
             // Without upsert, an unknown id changes nothing.
             col.UpdateOne(Builders<AuthUser>.Filter.Eq("_id", id),
-                Builders<AuthUser>.Update.Set("Otp", otp),
+                Builders<AuthUser>.Update.Set("OTP", otp),
                 null);
         }
 
