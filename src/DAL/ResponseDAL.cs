@@ -37,7 +37,7 @@ namespace Aldabex.PollStudio.DAL
                     string base64String = Convert.ToBase64String(imageBytes);
 
                     // Get the filename without extension
-                    int index = jpgFile.LastIndexOf(@"\");
+                    int index = jpgFile.LastIndexOf(Path.DirectorySeparatorChar);
                     string filename = jpgFile.Substring(index + 1, jpgFile.Length - index - 1).Split('.')[0];
 
                     

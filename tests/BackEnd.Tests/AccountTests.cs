@@ -59,14 +59,14 @@ namespace BackEnd.Tests
         {
             TestDb.Init();
             AuthRoleDAL.Save(new AuthRole { Id = "admin", Permissions = new List<string> { "survey.edit", "data.export" } });
-            new SurveyDAL().Save(new Survey { Code = "U1", ClientId = "acme" });
-            new SurveyDAL().Save(new Survey { Code = "U2", ClientId = "acme" });
+            new SurveyDAL().Save(new Survey { Code = "U1", ClientId = "initech" });
+            new SurveyDAL().Save(new Survey { Code = "U2", ClientId = "initech" });
             new SurveyDAL().Save(new Survey { Code = "U3", ClientId = "other" });
         }
 
         private static AuthUser SaveUser(string userName, string[] surveyIds = null)
         {
-            var user = new AuthUser { UserName = userName, Name = "User " + userName, Email = userName + "@example.org", PasswordHash = Util.GetHash("secret"), RoleId = "admin", ClientId = "acme", SurveyIds = surveyIds };
+            var user = new AuthUser { UserName = userName, Name = "User " + userName, Email = userName + "@example.org", PasswordHash = Util.GetHash("secret"), RoleId = "admin", ClientId = "initech", SurveyIds = surveyIds };
             AuthUserDAL.Save(user, true);
             return user;
         }
