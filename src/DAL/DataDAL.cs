@@ -788,7 +788,7 @@ namespace Aldabex.PollStudio.DAL
                         BsonDocument data = new BsonDocument();
                         data.Add("TransId", transId);
                         data.Add("Wave", wave);
-                        for (int j = 0; j < cells.MaxDataColumn; j++)
+                        for (int j = 0; j <= cells.MaxDataColumn; j++)
                         {
                             string val = cells[i, j].StringValue;
                             string col = cells[0, j].StringValue;

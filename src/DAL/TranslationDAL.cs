@@ -261,9 +261,9 @@ namespace Aldabex.PollStudio.DAL
                 
                 using (var wb = new Workbook(path))
                 {
-                    // Reads the sheet at index 1, and the true argument treats the first row as
+                    // Reads the sheet at index 0, where ExportToExcel writes, and the true argument treats the first row as
                     // headers.
-                    int sheetIndex = 1;
+                    int sheetIndex = 0;
                     DataTable dt = AsposeUtil.GetDataTableFromExcel(wb, sheetIndex, true);
 
                     List<Translation> translations = new List<Translation>();
