@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
-using System.Web;
 using MongoDB.Bson;
 
 namespace Aldabex.Helpers
@@ -67,7 +67,7 @@ namespace Aldabex.Helpers
         /// </summary>
         public static string FormatText(this string text)
         {
-            var plain = HttpUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", " "));
+            var plain = WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", " "));
             return Regex.Replace(plain, @"\s+", " ").Trim();
         }
 

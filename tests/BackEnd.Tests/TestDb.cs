@@ -8,8 +8,10 @@ using Aldabex.PollStudio.Models;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("BackEnd.Tests.OtpTestsLast", "BackEnd.Tests")]
 
 namespace BackEnd.Tests
 {
@@ -92,6 +94,19 @@ namespace BackEnd.Tests
             foreach (var s in sys)
                 map[s.Key] = new Question { Code = s.Key, Type = "OpenEnd", Answer = s.Value };
             return map;
+        }
+    }
+
+    /// <summary>
+    /// Under Mono, the first HttpUtility.UrlEncode (OtpUtil) hands configuration over to
+    /// System.Web, which in the test runner's AppDomain no longer reads the test assembly's
+    /// config; SqlData reads its connection string on every call, so the OTP tests run last.
+    /// </summary>
+    public class OtpTestsLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(x => x.DisplayName.EndsWith(".OtpTests") ? 1 : 0);
         }
     }
 }
