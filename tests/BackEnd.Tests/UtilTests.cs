@@ -35,6 +35,7 @@ namespace BackEnd.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, ex.Response.StatusCode);
             Assert.Contains("bad survey code", ex.Response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<HttpResponseException>(() => request.ThrowNotFoundException("no survey")).Response.StatusCode);
         }
 
         [Fact]
@@ -48,6 +49,9 @@ namespace BackEnd.Tests
             Assert.Equal(0, doc.GetIntOrZero("n"));
             Assert.Equal("", doc.GetStringOrEmpty("missing"));
             Assert.Equal("5", doc.GetString("a"));
+            Assert.Equal(5L, doc.GetValue<long>("a"));
+            Assert.Null(doc.GetValue<string>("n"));
+            Assert.Equal(new Dictionary<string, double> { { "x", 1.5 }, { "y", 2 } }, new BsonDocument { { "x", 1.5 }, { "y", 2 } }.ToStringDoubleDictionary());
         }
 
         [Fact]
