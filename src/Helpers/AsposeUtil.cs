@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using Aldabex.Helpers;
 using Aspose.Cells;
 
@@ -31,9 +30,9 @@ namespace Aldabex.PollStudio.Helpers
             {
                 new License().SetLicense(licenseName);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                Logger.LogDebug("Aspose licence not set: " + ex.Message);
+                // Refused: the work goes on in Aspose's evaluation mode.
             }
         }
 

@@ -41,7 +41,7 @@ namespace MongoServer
             if (condition.IsBsonRegularExpression)
                 return values.Any(x => IsMatch(condition.AsBsonRegularExpression, x));
             if (!condition.IsBsonDocument || !condition.AsBsonDocument.Names.Any(x => x.StartsWith("$")))
-                return Equals(values, condition);
+                return MatchesValue(values, condition);
             var operators = condition.AsBsonDocument;
             foreach (var op in operators)
             {
@@ -49,8 +49,8 @@ namespace MongoServer
                 bool result;
                 switch (op.Name)
                 {
-                    case "$eq": result = Equals(values, arg); break;
-                    case "$ne": result = !Equals(values, arg); break;
+                    case "$eq": result = MatchesValue(values, arg); break;
+                    case "$ne": result = !MatchesValue(values, arg); break;
                     case "$gt": result = values.Any(x => Comparable(x, arg) && x.CompareTo(arg) > 0); break;
                     case "$gte": result = values.Any(x => Comparable(x, arg) && x.CompareTo(arg) >= 0); break;
                     case "$lt": result = values.Any(x => Comparable(x, arg) && x.CompareTo(arg) < 0); break;
@@ -74,7 +74,7 @@ namespace MongoServer
         }
 
         /// <summary>Equality as a query has it: an array matches by element, null matches null and a missing field.</summary>
-        private static bool Equals(List<BsonValue> values, BsonValue value)
+        private static bool MatchesValue(List<BsonValue> values, BsonValue value)
         {
             if (value.IsBsonNull)
                 return values.Count == 0 || values.Any(x => x.IsBsonNull);
