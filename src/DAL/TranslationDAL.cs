@@ -261,8 +261,8 @@ namespace Aldabex.PollStudio.DAL
                 
                 using (var wb = new Workbook(path))
                 {
-                    // Reads the sheet at index 0, where ExportToExcel writes, and the true argument treats the first row as
-                    // headers.
+                    // Reads the sheet at index 0, where ExportToExcel writes it, and the true argument
+                    // treats the first row as headers.
                     int sheetIndex = 0;
                     DataTable dt = AsposeUtil.GetDataTableFromExcel(wb, sheetIndex, true);
 
