@@ -55,6 +55,7 @@ namespace SpssLib.DataReader
             var widths = new List<int>();
             var byIndex = new Dictionary<int, Variable>();
             var byShortName = new Dictionary<string, Variable>();
+            var shortNames = new List<string>();
             var labels = new Dictionary<double, string>();
             var veryLong = new Dictionary<string, int>();
             int index = 0;
@@ -92,6 +93,7 @@ namespace SpssLib.DataReader
                     widths.Add(width);
                     byIndex[index] = variable;
                     byShortName[name] = variable;
+                    shortNames.Add(name);
                 }
                 else if (type == 3)
                 {
@@ -137,9 +139,8 @@ namespace SpssLib.DataReader
             for (int i = 0; i < variables.Count; i++)
             {
                 var variable = variables[i];
-                string shortName = byShortName.First(x => x.Value == variable).Key;
                 int width;
-                int[] segments = veryLong.TryGetValue(shortName, out width) && width > 255
+                int[] segments = veryLong.TryGetValue(shortNames[i], out width) && width > 255
                     ? SavFormat.SegmentWidths(width)
                     : new[] { widths[i] };
                 if (segments.Length > 1)

@@ -19,6 +19,7 @@ namespace SpssLib.DataReader
         private readonly Stream _stream;
         private readonly BinaryWriter _writer;
         private readonly List<Variable> _variables;
+        private readonly List<int[]> _segments;
         private int _caseCount;
 
         public SpssWriter(Stream stream, IEnumerable<Variable> variables, SpssOptions options)
@@ -26,6 +27,7 @@ namespace SpssLib.DataReader
             _stream = stream;
             _writer = new BinaryWriter(stream, SavFormat.Encoding, true);
             _variables = variables.ToList();
+            _segments = _variables.Select(x => SavFormat.SegmentWidths(x.TextWidth)).ToList();
             WriteDictionary();
         }
 
@@ -38,8 +40,9 @@ namespace SpssLib.DataReader
             var records = new MemoryStream();
             var w = new BinaryWriter(records, SavFormat.Encoding);
             int index = 1;
-            foreach (var variable in _variables)
+            for (int v = 0; v < _variables.Count; v++)
             {
+                var variable = _variables[v];
                 string shortName = ShortName(variable.Name, shortNames);
                 longNames.Add(shortName + "=" + variable.Name);
                 if (variable.Type == DataType.Numeric)
@@ -50,7 +53,7 @@ namespace SpssLib.DataReader
                     index++;
                     continue;
                 }
-                var segments = SavFormat.SegmentWidths(variable.TextWidth);
+                var segments = _segments[v];
                 if (segments.Length > 1)
                     veryLongStrings.Add(shortName + "=" + variable.TextWidth.ToString("00000") + "\0\t");
                 for (int s = 0; s < segments.Length; s++)
@@ -173,7 +176,7 @@ namespace SpssLib.DataReader
                 }
                 byte[] text = SavFormat.Truncate(value == null ? "" : value.ToString(), variable.TextWidth);
                 int offset = 0;
-                foreach (int width in SavFormat.SegmentWidths(variable.TextWidth))
+                foreach (int width in _segments[i])
                 {
                     var segment = new byte[SavFormat.Slots(width) * 8];
                     for (int b = 0; b < segment.Length; b++)
