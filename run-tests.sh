@@ -5,6 +5,7 @@
 set -eu
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+export LANG=en_IN.UTF-8
 
 dotnet build BackEnd.sln -c Release -nologo -v quiet
 

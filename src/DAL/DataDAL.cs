@@ -799,7 +799,8 @@ namespace Aldabex.PollStudio.DAL
                                 // once per wave without a key clash, while a repeated key within
                                 // one wave makes the insert throw.
                                 data.Add("_id", val + "_w" + wave.ToString());
-                                data.Add(pkCol, val);
+                                if (pkCol != PrimaryKey)
+                                    data.Add(pkCol, val);
                             }
                             else
                             {

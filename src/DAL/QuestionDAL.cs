@@ -327,6 +327,9 @@ namespace Aldabex.PollStudio.DAL
                     if (startIndex == -1 && loop.From == question.Code)
                         startIndex = j;
 
+                    if (startIndex == -1 && loop.To == question.Code)
+                        throw new CustomException("Invalid loop " + (i + 1) + ". From and To should be reveresed");
+
                     // Questions before the From code are skipped. If the To code is never found,
                     // the block runs to the last question.
                     if (startIndex == -1)
@@ -336,9 +339,6 @@ namespace Aldabex.PollStudio.DAL
 
                     if (loop.To == question.Code)
                     {
-                        if (startIndex == -1)
-                            throw new CustomException("Invalid loop " + (i + 1) + ". From and To should be reveresed");
-
                         break;
                     }
                 }

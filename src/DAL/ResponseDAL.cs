@@ -639,7 +639,7 @@ namespace Aldabex.PollStudio.DAL
                 }).ToList();
                 int done = list.Where(x => x.sys_survey_status == "1" && x.result == qMap[kField].Answer).Count();
 
-                if (qMap[kField].Choices.Count > 0 && qMap[kField].Choices[0].Quota >= done)
+                if (qMap[kField].Choices.Count > 0 && qMap[kField].Choices.FirstOrDefault(x => x.Code == qMap[kField].Answer)?.Quota >= done)
                 {
                     qMap[q].Answer = "1";
                     qMap[q].OtherAnswer = "Quota Left";

@@ -110,7 +110,7 @@ namespace MongoServer
 
         /// <summary>
         /// The value of an expression; null for a missing field, which a document expression
-        /// leaves out and a comparison takes as null, like undefined.
+        /// leaves out and a comparison takes as undefined, below a stored null.
         /// </summary>
         public static BsonValue Eval(BsonDocument document, BsonValue expression)
         {
@@ -170,12 +170,10 @@ namespace MongoServer
             return value != null && !value.IsBsonNull && !value.IsBsonUndefined && value.ToBoolean();
         }
 
-        /// <summary>Missing, null and undefined compare as null; numbers compare by value.</summary>
+        /// <summary>Missing and undefined are one value, below null; numbers compare by value.</summary>
         public static int Compare(BsonValue a, BsonValue b)
         {
-            a = a == null || a.IsBsonUndefined ? BsonNull.Value : a;
-            b = b == null || b.IsBsonUndefined ? BsonNull.Value : b;
-            return a.CompareTo(b);
+            return (a ?? BsonUndefined.Value).CompareTo(b ?? BsonUndefined.Value);
         }
 
         public static BsonValue Add(BsonValue a, BsonValue b)

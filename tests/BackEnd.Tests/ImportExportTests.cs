@@ -68,6 +68,9 @@ namespace BackEnd.Tests
             Assert.Equal(42.0, doc["Score"].AsDouble);
             Assert.Equal(2, doc["Wave"].AsInt32);
             Assert.Equal("n/a", data.Collection.Find(Builders<BsonDocument>.Filter.Eq("_id", "1044_w2")).Single()["Score"].AsString);
+
+            data.Import(Sheets.Write("Data", new object[] { "_id", "Score" }, new object[] { "2001", 7 }), 3, null, "tr2");
+            Assert.Equal(7.0, data.Collection.Find(Builders<BsonDocument>.Filter.Eq("_id", "2001_w3")).Single()["Score"].AsDouble);
         }
 
         [Fact]
@@ -196,19 +199,7 @@ namespace BackEnd.Tests
         [Fact]
         public void GetFilteredData_GivesEachVariablesValueAndLabel()
         {
-            // Stored sys_ dates such as "31-01-2024" are read back in the service's day-first
-            // culture.
-            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
-            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-IN");
-            List<FreqData> freq;
-            try
-            {
-                freq = (List<FreqData>)new SpssDAL("EX1").GetFilteredData(_data);
-            }
-            finally
-            {
-                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
-            }
+            var freq = (List<FreqData>)new SpssDAL("EX1").GetFilteredData(_data);
 
             var q1 = freq.Where(x => x.Name == "Q1").ToList();
             Assert.Equal(new[] { "2", "7" }, q1.Select(x => x.Value));

@@ -36,7 +36,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void FormatQuestionnaire_RejectsAMissingList()
+        public void FormatQuestionnaire_RejectsAMissingListAndAReversedLoop()
         {
             var questionnaire = new Questionnaire
             {
@@ -46,6 +46,15 @@ namespace BackEnd.Tests
 
             var ex = Assert.Throws<CustomException>(() => QuestionDAL.FormatQuestionnaire(questionnaire));
             Assert.Equal("List Cities does not exist", ex.Message);
+
+            questionnaire = new Questionnaire
+            {
+                Lists = new List<ReusableList> { new ReusableList { Code = "Brands", Choices = new List<ChoiceRowCol> { Choice("1") } } },
+                Questions = new List<Question> { new Question { Code = "Q1", Type = "OpenEnd" }, new Question { Code = "Q2", Type = "OpenEnd" } },
+                Loops = new List<Loop> { new Loop { From = "Q2", To = "Q1", List = "Brands" } }
+            };
+            ex = Assert.Throws<CustomException>(() => QuestionDAL.FormatQuestionnaire(questionnaire));
+            Assert.Equal("Invalid loop 1. From and To should be reveresed", ex.Message);
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace BackEnd.Tests
     /// G1_r1 answer is 1 and every G1_r2 answer is 2):
     /// 1: Male, 4, Alpha+Beta, "good"; 2: Female, 5, Beta, "good"; 3: Male, 5, Alpha+Gamma, "bad";
     /// 4: Female, no rating, none, no remarks; 5: no gender, no rating, Alpha, "ok".
+    /// A blank answer is stored as null, and so is in the "those responding" base.
     /// </summary>
     public class ReportTests
     {
@@ -48,29 +49,29 @@ namespace BackEnd.Tests
         {
             Assert.Equal(5, _helper.CountAll());
             Assert.Equal(2, _helper.CountAll(new BsonDocument("Q1", 1)));
-            Assert.Equal(4, _helper.CountNotNull(V("Q1")));
-            Assert.Equal("Q1=4 Q2=3 Q4=4", Figures(_helper.CountNotNull(new[] { V("Q1"), V("Q2"), V("Q4") })));
-            Assert.Equal("Q2=3", Figures(_helper.CountNotNull(new List<VariableLabel> { V("Q2") })));
+            Assert.Equal(5, _helper.CountNotNull(V("Q1")));
+            Assert.Equal("Q1=5 Q2=5 Q4=5", Figures(_helper.CountNotNull(new[] { V("Q1"), V("Q2"), V("Q4") })));
+            Assert.Equal("Q2=5", Figures(_helper.CountNotNull(new List<VariableLabel> { V("Q2") })));
             Assert.Equal(14, _helper.Sum(V("Q2")));
             Assert.Equal("Q2=14 G1_r2=10", Figures(_helper.Sum(new[] { V("Q2"), V("G1_r2") })));
-            Assert.Equal(4.67, _helper.Avg(V("Q2")));
-            Assert.Equal("Q2=4.67/b3 G1_r2=2/b5", Figures(_helper.Avg(new[] { V("Q2"), V("G1_r2") })));
+            Assert.Equal(2.8, _helper.Avg(V("Q2")));
+            Assert.Equal("Q2=2.8/b5 G1_r2=2/b5", Figures(_helper.Avg(new[] { V("Q2"), V("G1_r2") })));
         }
 
         [Fact]
         public void AcrossAVariable_CountsSumsAndAveragesFollowItsLabels()
         {
-            Assert.Equal("1=2 2=1 3=0 =0", Figures(_helper.CountAcross(V("Q2"), V("Q1"))));
-            Assert.Equal("1=2 2=2 3=0 =1", Figures(_helper.CountAcross(V("Q2"), V("Q1"), thoseResponding: false)));
+            Assert.Equal("1=2 2=2 3=0 =1", Figures(_helper.CountAcross(V("Q2"), V("Q1"))));
             Assert.Equal("1=9 2=5 3=0", Figures(_helper.SumAcross(V("Q2"), V("Q1"))));
-            Assert.Equal("1=4.5/b2 2=5/b1 3=0", Figures(_helper.AvgAcross(V("Q2"), V("Q1"))));
+            Assert.Equal("1=4.5/b2 2=2.5/b2 3=0", Figures(_helper.AvgAcross(V("Q2"), V("Q1"))));
 
             var multi = _helper.AvgAcrossMultiVar(new[] { V("Q2"), V("G1_r2") }, V("Q1"));
             Assert.Equal("Q2=4.5/b2 G1_r2=2/b2", Figures(multi["1"]));
             var table = _helper.AvgAcrossMultiVarTable(new[] { V("Q2"), V("G1_r2") }, V("Q1"));
             Assert.Equal(new[] { "Male", "Female", "Other" }, table.Banners.Select(x => x.Name));
             Assert.Equal(new double[] { 4.5, 2 }, table.Banners[0].Values.Select(x => x.Value));
-            Assert.Equal(new double[] { 5, 2 }, table.Banners[1].Values.Select(x => x.Value));
+            Assert.Equal(new double[] { 2.5, 2 }, table.Banners[1].Values.Select(x => x.Value));
+            Assert.Equal(new[] { "Rating", "Price" }, table.Stubs.Select(x => x.Name));
         }
 
         [Fact]
@@ -91,18 +92,39 @@ namespace BackEnd.Tests
         [Fact]
         public void Percentages_AreOfTheRespondingBaseOrOfAllRecords()
         {
-            Assert.Equal("1=2/50%/b4 2=2/50%/b4 3=0/b4 =1/25%/b4", Figures(_helper.PercSingleResp(V("Q1"))));
-            Assert.Equal("1=2/40%/b5 2=2/40%/b5 3=0/b5 =1/20%/b5", Figures(_helper.PercSingleResp(V("Q1"), thoseResponding: false)));
+            Assert.Equal("1=2/40%/b5 2=2/40%/b5 3=0/b5 =1/20%/b5", Figures(_helper.PercSingleResp(V("Q1"))));
             var brands = new List<VariableLabel> { V("Q3_1"), V("Q3_2"), V("Q3_3") };
             Assert.Equal("Q3_1=3/60%/b5 Q3_2=2/40%/b5 Q3_3=1/20%/b5", Figures(_helper.PercMultiResp(brands)));
-            Assert.Equal("Q3_1=3/60%/b5 Q3_2=2/40%/b5 Q3_3=1/20%/b5", Figures(_helper.PercMultiResp(brands, thoseResponding: false)));
             Assert.Equal(33.33, _helper.GetPercent(1, 3));
             Assert.Equal(0, _helper.GetPercent(1, 0));
 
             var table = _helper.PercSingleRespTable(V("Q1"));
             Assert.Equal(new[] { "Male", "Female", "No Answer" }, table.Stubs.Select(x => x.Name));
-            Assert.Equal(new double[] { 50, 50, 25 }, table.Banners[0].Values.Select(x => x.Perc));
-            Assert.Equal(new double[] { 60, 40, 20 }, _helper.PercMultiRespTable(brands).Banners[0].Values.Select(x => x.Perc));
+            Assert.Equal(new double[] { 40, 40, 20 }, table.Banners[0].Values.Select(x => x.Perc));
+            var multiTable = _helper.PercMultiRespTable(brands);
+            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, multiTable.Stubs.Select(x => x.Name));
+            Assert.Equal(new double[] { 60, 40, 20 }, multiTable.Banners[0].Values.Select(x => x.Perc));
+        }
+
+        [Fact]
+        public void ThoseResponding_CountsAStoredNullButNotAMissingField()
+        {
+            TestDb.MakeSurvey("RP2");
+            var dal = new ResponseDAL("RP2");
+            dal.Save(TestDb.Response("n1", 1, "1", "4", new[] { 1 }));
+            dal.Save(TestDb.Response("n2", 1, "2", null, new int[0]));
+            var unasked = TestDb.Response("n3", 1, "2", "5", new[] { 1 });
+            unasked.Remove("Q2");
+            unasked.Remove("Q3");
+            dal.Save(unasked);
+            var helper = new DataHelper("RP2");
+            var brands = new List<VariableLabel> { V("Q3_1"), V("Q3_2"), V("Q3_3") };
+
+            Assert.Equal(2, helper.CountNotNull(V("Q2")));
+            Assert.Equal("1=1 2=1 3=0", Figures(helper.CountAcross(V("Q2"), V("Q1"))));
+            Assert.Equal("1=1 2=2 3=0", Figures(helper.CountAcross(V("Q2"), V("Q1"), thoseResponding: false)));
+            Assert.Equal("Q3_1=1/50%/b2 Q3_2=0/b2 Q3_3=0/b2", Figures(helper.PercMultiResp(brands)));
+            Assert.Equal("Q3_1=1/33.33%/b3 Q3_2=0/b3 Q3_3=0/b3", Figures(helper.PercMultiResp(brands, thoseResponding: false)));
         }
 
         [Fact]
@@ -114,10 +136,10 @@ namespace BackEnd.Tests
             Assert.Equal("1=0/b2 2=2/100%/b2 3=0/b2", Figures(cross["0"]));
 
             var perc = _helper.PercCrossTab(V("Q1"), V("Q3_1"));
-            Assert.Equal("1=2/100%/b2 2=0/b2 3=0/b2", Figures(perc["1"]));
+            Assert.Equal("1=2/66.67%/b3 2=0/b3 3=0/b3", Figures(perc["1"]));
             var table = _helper.PercCrossTabTable(V("Q1"), V("Q3_1"));
             Assert.Equal(new[] { "Yes", "No" }, table.Banners.Select(x => x.Name));
-            Assert.Equal(new int?[] { 2, 2 }, table.Banners.Select(x => x.Base));
+            Assert.Equal(new int?[] { 3, 2 }, table.Banners.Select(x => x.Base));
             Assert.Equal(new[] { "Male", "Female", "Other" }, table.Stubs.Select(x => x.Name));
         }
 

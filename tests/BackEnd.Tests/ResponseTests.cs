@@ -102,18 +102,19 @@ namespace BackEnd.Tests
         public void CheckQuotaAndSaveOrders_MarkTheQuotaAndStoreTheOrder()
         {
             TestDb.MakeSurvey("RS5");
-            Save("RS5", TestDb.Response("uid-q1", 1, "1", "3", new int[0]));
-            Save("RS5", TestDb.Response("uid-q2", 1, "1", "3", new int[0]));
-            var map = TestDb.Response("uid-q3", 0, "1", "3", new int[0]);
+            Save("RS5", TestDb.Response("uid-q1", 1, "2", "3", new int[0]));
+            Save("RS5", TestDb.Response("uid-q2", 1, "2", "3", new int[0]));
+            var map = TestDb.Response("uid-q3", 0, "2", "3", new int[0]);
             map["Q1"].IsQuota = true;
-            map["Q1"].Choices[0].Quota = 1;
-            map["Q1Quota1"] = new Question { Code = "Q1Quota1" };
+            map["Q1"].Choices[0].Quota = 5;
+            map["Q1"].Choices[1].Quota = 1;
+            map["Q1Quota2"] = new Question { Code = "Q1Quota2" };
 
             Assert.Equal(1, new ResponseDAL("RS5").CheckQuota("RS5", map));
-            Assert.Equal("2", map["Q1Quota1"].Answer);
-            map["Q1"].Choices[0].Quota = 5;
+            Assert.Equal("2", map["Q1Quota2"].Answer);
+            map["Q1"].Choices[1].Quota = 5;
             new ResponseDAL("RS5").CheckQuota("RS5", map);
-            Assert.Equal("1", map["Q1Quota1"].Answer);
+            Assert.Equal("1", map["Q1Quota2"].Answer);
 
             new ResponseDAL("RS5").SaveOrders("C1", 1, "3,1,2");
             Assert.Equal("3,1,2", new DataDAL("RS5").GetDetails(1)["C1_ConList"].AsString);

@@ -363,6 +363,7 @@ namespace PollStudioHelpers.Helpers
                 {
                     if (!ret.ContainsKey(key))
                         ret.Add(key, new Dictionary<string, DataPoint>());
+                    avgs[key].Label = v.Label;
                     ret[key].Add(v.Name, avgs[key]);
                 }
             }
@@ -644,7 +645,7 @@ namespace PollStudioHelpers.Helpers
                 {
                     var count = countDict.GetValue(key).Value;
                     var perc = GetPercent(dict[key].Value, count);
-                    ret.Add(key, new DataPoint{Value = dict[key].Value, Perc = perc, Base = count});
+                    ret.Add(key, new DataPoint{Value = dict[key].Value, Perc = perc, Base = count, Label = dict[key].Label});
                 }
             }
             else
@@ -653,7 +654,7 @@ namespace PollStudioHelpers.Helpers
                 foreach (string key in dict.Keys)
                 {
                     var perc = GetPercent(dict[key].Value, count);
-                    ret.Add(key, new DataPoint { Value = dict[key].Value, Perc = perc, Base = count });
+                    ret.Add(key, new DataPoint { Value = dict[key].Value, Perc = perc, Base = count, Label = dict[key].Label });
                 }
             }
             return ret;
