@@ -30,8 +30,6 @@ namespace Aspose.Cells
 
         internal void ApplyTo(IXLFont font, StyleFlag flag)
         {
-            if (flag == null && _name != null)
-                font.FontName = _name;
             if (flag == null && _isBold != null)
                 font.Bold = _isBold.Value;
             if ((flag == null || flag.FontColor) && _color != null)
@@ -59,7 +57,7 @@ namespace Aspose.Cells
 
         public Font Font { get; private set; }
         public string Custom { get { return _custom; } set { _custom = value; Changed(); } }
-        public BackgroundType Pattern { get { return _pattern ?? BackgroundType.None; } set { _pattern = value; Changed(); } }
+        public BackgroundType Pattern { set { _pattern = value; Changed(); } }
         public System.Drawing.Color ForegroundColor { get { return _foregroundColor ?? System.Drawing.Color.Empty; } set { _foregroundColor = value; Changed(); } }
         public bool IsTextWrapped { get { return _isTextWrapped == true; } set { _isTextWrapped = value; Changed(); } }
 

@@ -8,7 +8,7 @@ namespace Aspose.Cells
 {
     public enum SheetType { Worksheet }
 
-    public enum BackgroundType { None, Solid }
+    public enum BackgroundType { Solid }
 
     /// <summary>The licence of the paid library, which this stand-in never holds: every licence is refused.</summary>
     public class License

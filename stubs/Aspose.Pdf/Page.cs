@@ -5,11 +5,11 @@ using System.IO;
 
 namespace Aspose.Pdf
 {
-    public enum HorizontalAlignment { None, Left, Center, Right, Justify }
+    public enum HorizontalAlignment { None, Center, Right }
 
-    public enum VerticalAlignment { None, Top, Center, Bottom }
+    public enum VerticalAlignment { Top }
 
-    public enum BorderSide { None, Left, Top, Right, Bottom, All }
+    public enum BorderSide { All }
 
     public class Color
     {

@@ -2,7 +2,7 @@
 // members that AsposePdfUtil calls, holding what is set.
 namespace Aspose.Pdf.Text
 {
-    public enum FontStyles { Regular, Bold, Italic }
+    public enum FontStyles { Regular, Bold }
 
     public class Font
     {

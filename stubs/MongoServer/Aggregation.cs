@@ -18,8 +18,6 @@ namespace MongoServer
                     case "$match": documents = documents.Where(x => Query.Matches(x, spec.Value.AsBsonDocument)).ToList(); break;
                     case "$group": documents = Group(documents, spec.Value.AsBsonDocument); break;
                     case "$project": documents = documents.Select(x => Project(x, spec.Value.AsBsonDocument)).ToList(); break;
-                    case "$sort": documents = Sort(documents, spec.Value.AsBsonDocument).ToList(); break;
-                    case "$skip": documents = documents.Skip(spec.Value.ToInt32()).ToList(); break;
                     case "$limit": documents = documents.Take(spec.Value.ToInt32()).ToList(); break;
                     default: throw new NotSupportedException("unknown pipeline stage " + spec.Name);
                 }
@@ -27,51 +25,17 @@ namespace MongoServer
             return documents.ToList();
         }
 
-        public static IEnumerable<BsonDocument> Sort(IEnumerable<BsonDocument> documents, BsonDocument spec)
-        {
-            var list = documents.ToList();
-            var order = Enumerable.Range(0, list.Count).ToList();
-            order.Sort((a, b) =>
-            {
-                foreach (var key in spec)
-                {
-                    int c = Compare(Query.Get(list[a], key.Name), Query.Get(list[b], key.Name)) * (key.Value.ToInt32() < 0 ? -1 : 1);
-                    if (c != 0)
-                        return c;
-                }
-                return a.CompareTo(b);
-            });
-            return order.Select(i => list[i]);
-        }
-
-        /// <summary>Inclusion, exclusion or computed fields; _id is kept unless excluded.</summary>
+        /// <summary>Inclusion of the named fields; _id is kept unless excluded.</summary>
         public static BsonDocument Project(BsonDocument document, BsonDocument spec)
         {
-            bool exclusion = spec.Where(x => x.Name != "_id").All(x => (x.Value.IsNumeric || x.Value.IsBoolean) && !x.Value.ToBoolean());
-            if (exclusion)
-            {
-                var copy = document.DeepClone().AsBsonDocument;
-                foreach (var element in spec)
-                    Query.Unset(copy, element.Name);
-                return copy;
-            }
             var result = new BsonDocument();
             if (!spec.Contains("_id") && document.Contains("_id"))
                 result["_id"] = document["_id"];
             foreach (var element in spec)
             {
-                if (element.Value.IsNumeric || element.Value.IsBoolean)
-                {
-                    var value = Query.Get(document, element.Name);
-                    if (element.Value.ToBoolean() && value != null)
-                        Query.Set(result, element.Name, value);
-                }
-                else
-                {
-                    var value = Eval(document, element.Value);
-                    if (value != null)
-                        Query.Set(result, element.Name, value);
-                }
+                var value = Query.Get(document, element.Name);
+                if (element.Value.ToBoolean() && value != null)
+                    Query.Set(result, element.Name, value);
             }
             return result;
         }
@@ -114,8 +78,6 @@ namespace MongoServer
         /// </summary>
         public static BsonValue Eval(BsonDocument document, BsonValue expression)
         {
-            if (expression.IsString && expression.AsString == "$$ROOT")
-                return document;
             if (expression.IsString && expression.AsString.StartsWith("$"))
                 return Query.Get(document, expression.AsString.Substring(1));
             if (expression.IsBsonArray)
@@ -139,8 +101,6 @@ namespace MongoServer
             switch (op.Name)
             {
                 case "$cond":
-                    if (op.Value.IsBsonDocument)
-                        args = new List<BsonValue> { op.Value["if"], op.Value["then"], op.Value["else"] };
                     return Eval(document, IsTrue(Eval(document, args[0])) ? args[1] : args[2]);
                 case "$eq": return Compare(Eval(document, args[0]), Eval(document, args[1])) == 0;
                 case "$ne": return Compare(Eval(document, args[0]), Eval(document, args[1])) != 0;
@@ -158,8 +118,6 @@ namespace MongoServer
                             if (item.IsNumeric)
                                 sum = Add(sum, item);
                     return sum;
-                case "$literal":
-                    return op.Value;
                 default:
                     throw new NotSupportedException("unknown expression operator " + op.Name);
             }

@@ -169,12 +169,8 @@ namespace MongoServer
                         { "maxWriteBatchSize", 100000 }, { "localTime", DateTime.UtcNow },
                         { "minWireVersion", 0 }, { "maxWireVersion", 8 }, { "readOnly", false }, { "ok", 1.0 }
                     };
-                case "ping":
                 case "endsessions":
-                case "killcursors":
                     return ok;
-                case "buildinfo":
-                    return new BsonDocument { { "version", "4.2.0" }, { "versionArray", new BsonArray { 4, 2, 0, 0 } }, { "ok", 1.0 } };
                 case "insert":
                     return Insert(Collection(db, command, name), command);
                 case "update":
@@ -187,15 +183,6 @@ namespace MongoServer
                     return FindAndModify(Collection(db, command, name), command);
                 case "aggregate":
                     return Cursor(Aggregation.Run(Collection(db, command, name), command["pipeline"].AsBsonArray), db + "." + command[name]);
-                case "getmore":
-                    return new BsonDocument { { "cursor", new BsonDocument { { "nextBatch", new BsonArray() }, { "id", 0L }, { "ns", db + "." + command["collection"] } } }, { "ok", 1.0 } };
-                case "drop":
-                    Collections.Remove(db + "." + command[name].AsString);
-                    return ok;
-                case "dropdatabase":
-                    foreach (var key in Collections.Keys.Where(x => x.StartsWith(db + ".")).ToList())
-                        Collections.Remove(key);
-                    return ok;
                 default:
                     return new BsonDocument { { "ok", 0.0 }, { "errmsg", "no such command: '" + name + "'" }, { "code", 59 } };
             }
@@ -305,49 +292,20 @@ namespace MongoServer
         {
             var filter = command.GetValue("filter", new BsonDocument()).AsBsonDocument;
             IEnumerable<BsonDocument> result = collection.Where(x => Query.Matches(x, filter));
-            if (command.Contains("sort"))
-                result = Aggregation.Sort(result, command["sort"].AsBsonDocument);
-            result = result.Skip(command.GetValue("skip", 0).ToInt32());
             int limit = Math.Abs(command.GetValue("limit", 0).ToInt32());
             if (limit > 0)
                 result = result.Take(limit);
-            if (command.Contains("projection"))
-                result = result.Select(x => Aggregation.Project(x, command["projection"].AsBsonDocument));
             return Cursor(result.ToList(), db + "." + command["find"]);
         }
 
         private static BsonDocument FindAndModify(List<BsonDocument> collection, BsonDocument command)
         {
             var query = command.GetValue("query", new BsonDocument()).AsBsonDocument;
-            IEnumerable<BsonDocument> matches = collection.Where(x => Query.Matches(x, query));
-            if (command.Contains("sort"))
-                matches = Aggregation.Sort(matches, command["sort"].AsBsonDocument);
-            var match = matches.FirstOrDefault();
-            bool returnNew = command.GetValue("new", false).ToBoolean();
+            var match = collection.FirstOrDefault(x => Query.Matches(x, query));
             var lastError = new BsonDocument { { "n", match == null ? 0 : 1 }, { "updatedExisting", match != null } };
             BsonValue value = match == null ? (BsonValue)BsonNull.Value : match;
-            if (match != null && command.GetValue("remove", false).ToBoolean())
-                collection.Remove(match);
-            else if (match != null)
-            {
-                var changed = Apply(match, command["update"].AsBsonDocument);
-                collection[collection.IndexOf(match)] = changed;
-                if (returnNew)
-                    value = changed;
-            }
-            else if (command.GetValue("upsert", false).ToBoolean())
-            {
-                var document = Upsert(query, command["update"].AsBsonDocument);
-                var error = Add(collection, document);
-                if (error != null)
-                    throw new InvalidOperationException(error);
-                lastError["n"] = 1;
-                lastError["upserted"] = document["_id"];
-                if (returnNew)
-                    value = document;
-            }
-            if (value.IsBsonDocument && command.Contains("fields"))
-                value = Aggregation.Project(value.AsBsonDocument, command["fields"].AsBsonDocument);
+            if (match != null)
+                collection[collection.IndexOf(match)] = Apply(match, command["update"].AsBsonDocument);
             return new BsonDocument { { "lastErrorObject", lastError }, { "value", value }, { "ok", 1.0 } };
         }
 
@@ -358,9 +316,6 @@ namespace MongoServer
             foreach (var element in query)
                 if (!element.Name.StartsWith("$") && !element.Value.IsBsonRegularExpression
                     && !(element.Value.IsBsonDocument && element.Value.AsBsonDocument.Names.Any(x => x.StartsWith("$"))))
-                    Query.Set(document, element.Name, element.Value);
-            if (IsOperatorUpdate(update) && update.Contains("$setOnInsert"))
-                foreach (var element in update["$setOnInsert"].AsBsonDocument)
                     Query.Set(document, element.Name, element.Value);
             var result = Apply(document, update);
             if (!result.Contains("_id"))
@@ -373,7 +328,7 @@ namespace MongoServer
             return update.ElementCount > 0 && update.GetElement(0).Name.StartsWith("$");
         }
 
-        /// <summary>A copy of the document with a replacement or $set, $inc, $unset applied; _id stays.</summary>
+        /// <summary>A copy of the document with a replacement or $set, $inc applied; _id stays.</summary>
         private static BsonDocument Apply(BsonDocument document, BsonDocument update)
         {
             if (!IsOperatorUpdate(update))
@@ -395,14 +350,9 @@ namespace MongoServer
                         case "$set":
                             Query.Set(result, element.Name, element.Value);
                             break;
-                        case "$unset":
-                            Query.Unset(result, element.Name);
-                            break;
                         case "$inc":
                             var current = Query.Get(result, element.Name);
                             Query.Set(result, element.Name, current == null ? element.Value : Aggregation.Add(current, element.Value));
-                            break;
-                        case "$setOnInsert":
                             break;
                         default:
                             throw new NotSupportedException("unknown update operator " + op.Name);

@@ -150,13 +150,5 @@ namespace MongoServer
             }
             document[parts[parts.Length - 1]] = value;
         }
-
-        public static void Unset(BsonDocument document, string path)
-        {
-            var parts = path.Split('.');
-            var parent = parts.Length == 1 ? document : Get(document, string.Join(".", parts.Take(parts.Length - 1)));
-            if (parent != null && parent.IsBsonDocument)
-                parent.AsBsonDocument.Remove(parts[parts.Length - 1]);
-        }
     }
 }

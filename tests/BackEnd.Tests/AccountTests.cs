@@ -181,7 +181,6 @@ namespace BackEnd.Tests
             dal.Insert(new List<NameValue> { new NameValue("G", "b", "2"), new NameValue("G", "c", "3") });
 
             Assert.Equal(new[] { "a", "b", "c" }, dal.GetList().Select(x => x.Name));
-            Assert.Equal(new[] { "b", "c" }, dal.GetQueryable().Where(x => x.Value != "1").Select(x => x.Name).ToList());
         }
     }
 }

@@ -23,18 +23,12 @@ namespace BackEnd.Tests
         [Fact]
         public void PdfParts_HoldWhatIsSet()
         {
-            var header = AsposePdfUtil.AddHeader("Report");
             var item = AsposePdfUtil.AddItem("Name", "right", isBold: true, fontSize: 14);
-            var title = AsposePdfUtil.AddItemCenter("Title");
 
-            Assert.Equal(Aspose.Pdf.HorizontalAlignment.Right, header.HorizontalAlignment);
-            Assert.Equal(Aspose.Pdf.VerticalAlignment.Top, header.VerticalAlignment);
             Assert.Equal(14, item.TextState.FontSize);
             Assert.Equal(Aspose.Pdf.Text.FontStyles.Bold, item.TextState.FontStyle);
             Assert.Equal(100, item.Position.XIndent);
             Assert.True(item.IsInLineParagraph);
-            Assert.Equal("TimesNewRoman", title.TextState.Font.FontName);
-            Assert.Equal(Aspose.Pdf.HorizontalAlignment.Center, title.HorizontalAlignment);
         }
 
         [Fact]

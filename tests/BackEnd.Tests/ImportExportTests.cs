@@ -227,7 +227,7 @@ namespace BackEnd.Tests
             dal.Save(new Translation { Id = stored.Id, ParentType = "Question", ParentCode = "Q1", Type = "Choice", Code = "2", Field = "Text", Language = "Hindi", Text = "Stree" });
             Assert.Equal("Stree", dal.GetQueryable().Single().Text);
             dal.Save(new List<Translation> { new Translation { Id = "t1", Text = "a" }, new Translation { Id = "t2", Text = "b" } });
-            Assert.Equal(new[] { "t1", "t2" }, dal.GetQueryable().Select(x => x.Id).ToList());
+            Assert.Equal(new[] { "t1", "t2" }, dal.GetQueryable().ToList().Select(x => x.Id));
         }
 
         [Fact]

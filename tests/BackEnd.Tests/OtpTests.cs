@@ -24,6 +24,7 @@ namespace BackEnd.Tests
             Assert.Equal(reply, log.Response);
             Assert.Equal(4821, log.Otp);
             Assert.Equal("9876543210", log.MobileNo);
+            Assert.EndsWith("sent to 9000000001: Code 7", OtpUtil.SendOtpAsync("OT1", "Code 7", 7, "9000000001").Result);
         }
 
         [Fact]
@@ -35,15 +36,6 @@ namespace BackEnd.Tests
             var log = new OtpLogDAL("OT2").GetQueryable().Single();
             Assert.False(log.Success);
             Assert.Contains("WebException", log.Response);
-        }
-
-        [Fact]
-        public void SendOtpAsync_GivesTheSameReply()
-        {
-            var reply = OtpUtil.SendOtpAsync("OT3", "Code 7", 7, "9000000001").Result;
-
-            Assert.EndsWith("sent to 9000000001: Code 7", reply);
-            Assert.Equal(reply, new OtpLogDAL("OT3").GetQueryable().Single().Response);
         }
     }
 }

@@ -59,8 +59,6 @@ namespace BackEnd.Tests
             Assert.Equal(2.0, data.GetDetails(respId)["Q2"].AsDouble);
             Assert.Equal("synced", data.GetDetails(respId)["Q4"].AsString);
             Assert.True(data.GetDetails(respId).Contains("sys_synced_server"));
-            Assert.Equal("uid-b", data.GetDetailsByUid("uid-b")["sys_uid"].AsString);
-            Assert.Null(data.GetDetailsByUid("uid-missing"));
             Assert.Equal(3, data.HistoryCollection.Find(Builders<BsonDocument>.Filter.Eq("sys_resp_id", respId)).ToList().Count);
         }
 

@@ -27,7 +27,6 @@ namespace BackEnd.Tests
 
         static TestDb()
         {
-            MongoDbUtil.Db.Client.DropDatabase(MongoDbUtil.Db.DatabaseNamespace.DatabaseName);
             Directory.CreateDirectory(Path.Combine(BaseDir, DirConst.TEMP));
             var settings = new Dictionary<string, string>
             {
