@@ -1,4 +1,5 @@
-// Stand-in for a MongoDB server: the aggregation stages and expressions that the project uses.
+// Stand-in for a MongoDB server: the aggregation stages and expressions that the project and a
+// caller's LINQ on its queryables use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,13 +20,20 @@ namespace MongoServer
                     case "$group": documents = Group(documents, spec.Value.AsBsonDocument); break;
                     case "$project": documents = documents.Select(x => Project(x, spec.Value.AsBsonDocument)).ToList(); break;
                     case "$limit": documents = documents.Take(spec.Value.ToInt32()).ToList(); break;
+                    case "$skip": documents = documents.Skip(spec.Value.ToInt32()).ToList(); break;
+                    case "$sort": documents = documents.OrderBy(x => x, Comparer<BsonDocument>.Create((a, b) => spec.Value.AsBsonDocument
+                        .Select(key => key.Value.ToInt32() * Compare(Query.Get(a, key.Name), Query.Get(b, key.Name))).FirstOrDefault(x => x != 0))).ToList(); break;
+                    case "$count":
+                        int count = documents.Count();
+                        documents = count == 0 ? new List<BsonDocument>() : new List<BsonDocument> { new BsonDocument(spec.Value.AsString, count) };
+                        break;
                     default: throw new NotSupportedException("unknown pipeline stage " + spec.Name);
                 }
             }
             return documents.ToList();
         }
 
-        /// <summary>Inclusion of the named fields; _id is kept unless excluded.</summary>
+        /// <summary>Inclusion of the named fields, or the value of an expression; _id is kept unless excluded.</summary>
         public static BsonDocument Project(BsonDocument document, BsonDocument spec)
         {
             var result = new BsonDocument();
@@ -33,8 +41,9 @@ namespace MongoServer
                 result["_id"] = document["_id"];
             foreach (var element in spec)
             {
-                var value = Query.Get(document, element.Name);
-                if (element.Value.ToBoolean() && value != null)
+                bool flag = element.Value.IsNumeric || element.Value.IsBoolean;
+                var value = flag ? Query.Get(document, element.Name) : Eval(document, element.Value);
+                if ((!flag || element.Value.ToBoolean()) && value != null)
                     Query.Set(result, element.Name, value);
             }
             return result;

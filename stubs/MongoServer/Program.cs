@@ -1,8 +1,8 @@
 // Stand-in for a MongoDB server, which can't be had on these machines: a plain wire-protocol
 // server on 127.0.0.1 that answers what MongoDB.Driver 2.30 sends for this project's calls,
 // keeping databases and collections in memory while it runs. It is no database engine: only the
-// commands, query operators and aggregation stages that the code uses are known; anything else
-// is answered with ok: 0 and an errmsg naming it.
+// commands, query operators and aggregation stages that the code and a caller's LINQ on its
+// queryables use are known; anything else is answered with ok: 0 and an errmsg naming it.
 using System;
 using System.Collections.Generic;
 using System.IO;
