@@ -137,9 +137,11 @@ namespace MongoServer
             return value != null && !value.IsBsonNull && !value.IsBsonUndefined && value.ToBoolean();
         }
 
-        /// <summary>Missing and undefined are one value, below null; numbers compare by value.</summary>
+        /// <summary>Missing and undefined are one value, below null; numbers compare by value, strings by code unit.</summary>
         public static int Compare(BsonValue a, BsonValue b)
         {
+            if (a != null && b != null && a.IsString && b.IsString)
+                return string.CompareOrdinal(a.AsString, b.AsString);
             return (a ?? BsonUndefined.Value).CompareTo(b ?? BsonUndefined.Value);
         }
 
