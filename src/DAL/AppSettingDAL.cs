@@ -31,12 +31,17 @@ namespace Aldabex.PollStudio.DAL
         {
             CrudDAL<AppSetting> crudDAL = new CrudDAL<AppSetting>(AppSettingDAL.CollectionName);
             var list = crudDAL.GetList();
-            foreach(var appSetting in list)
+            // The lock keeps requests that load the empty cache at the same time from adding
+            // the same name twice.
+            lock (AppSettingDAL.settings)
             {
-                // The first value seen for a name wins, so a repeated name neither throws nor
-                // overwrites.
-                if (!AppSettingDAL.settings.ContainsKey(appSetting.Name))
-                    AppSettingDAL.settings.Add(appSetting.Name, appSetting.Value);
+                foreach(var appSetting in list)
+                {
+                    // The first value seen for a name wins, so a repeated name neither throws nor
+                    // overwrites.
+                    if (!AppSettingDAL.settings.ContainsKey(appSetting.Name))
+                        AppSettingDAL.settings.Add(appSetting.Name, appSetting.Value);
+                }
             }
             return AppSettingDAL.settings;
         }
@@ -49,7 +54,8 @@ namespace Aldabex.PollStudio.DAL
             if (AppSettingDAL.settings.Count == 0)
                 AppSettingDAL.GetAllSettings();
 
-            return AppSettingDAL.settings.GetValue(title);
+            lock (AppSettingDAL.settings)
+                return AppSettingDAL.settings.GetValue(title);
         }
 
         public static string GetString(string variable)

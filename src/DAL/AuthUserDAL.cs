@@ -183,7 +183,7 @@ namespace Aldabex.PollStudio.DAL
                                 .Select(x => new AuthUser
                                 {
                                     Name = x.GetString("Name"),
-                                    Id = x.GetString("UserName"),
+                                    Id = oldUsers.First(y => y.UserName.EqualsIgnoreCase(x.GetString("UserName"))).Id,
                                     UserName = x.GetString("UserName"),
                                     Email = x.GetString("Email"),
                                     ClientId = x.GetString("Client"),
@@ -191,8 +191,8 @@ namespace Aldabex.PollStudio.DAL
                                     PasswordHash = Helpers.Util.GetHash(x.GetString("Password")),
                                     SurveyIds = x.GetString("Projects").CsvToArray<string>()
                                 }).ToList();
-                            // Matches on the user name as id, so a stored user whose id differs
-                            // from their user name is not updated.
+                            // Matches on the stored user's id, which differs from the user name for
+                            // users saved through Save.
                             for(int i = 0; i < updateUser.Count; i++)
                                 col.ReplaceOne(Builders<AuthUser>.Filter.Eq("_id", updateUser[i].Id),
                                     updateUser[i],
@@ -200,6 +200,7 @@ namespace Aldabex.PollStudio.DAL
                         }
 
                     }
+                    System.IO.File.Delete(filePath);
                 }
             }
             catch (Exception)

@@ -131,7 +131,7 @@ namespace Aldabex.PollStudio.DAL
             AsposeUtil.SetAsposeLicnew();
             // Variables whose question code contains any of these fragments are left out of this
             // export. ExportToExcelcsv applies no such exclusion.
-            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != false && !x.QuestCode.Contains("StartxDevice") && !x.QuestCode.Contains("M1x") && !x.QuestCode.Contains("M2x") && !x.QuestCode.Contains("M3x") && !x.QuestCode.Contains("M4x") && !x.QuestCode.Contains("M5x") && !x.QuestCode.Contains("M6x") && !x.QuestCode.Contains("M7x") && !x.QuestCode.Contains("M8x") && !x.QuestCode.Contains("M9x") && !x.QuestCode.Contains("M10x") && !x.QuestCode.Contains("M11x") && !x.QuestCode.Contains("N1x") && !x.QuestCode.Contains("N2x") && !x.QuestCode.Contains("N3x") && !x.QuestCode.Contains("O5x") && !x.QuestCode.Contains("End") && !x.QuestCode.Contains("Hidden")).ToList();
+            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != true && !x.QuestCode.Contains("StartxDevice") && !x.QuestCode.Contains("M1x") && !x.QuestCode.Contains("M2x") && !x.QuestCode.Contains("M3x") && !x.QuestCode.Contains("M4x") && !x.QuestCode.Contains("M5x") && !x.QuestCode.Contains("M6x") && !x.QuestCode.Contains("M7x") && !x.QuestCode.Contains("M8x") && !x.QuestCode.Contains("M9x") && !x.QuestCode.Contains("M10x") && !x.QuestCode.Contains("M11x") && !x.QuestCode.Contains("N1x") && !x.QuestCode.Contains("N2x") && !x.QuestCode.Contains("N3x") && !x.QuestCode.Contains("O5x") && !x.QuestCode.Contains("End") && !x.QuestCode.Contains("Hidden")).ToList();
             string filePath;
             Aspose.Cells.Workbook workbook = new Aspose.Cells.Workbook();
             // Surveys whose code contains this marker start from a per-project template workbook.
@@ -177,12 +177,12 @@ namespace Aldabex.PollStudio.DAL
                     {
 
                         sheet.Cells[dataStart, j - startIndex].Value = columns[j].Name;
-                        if (columns[j - startIndex].Type == "Date")
+                        if (columns[j].Type == "Date")
                         {
                             var range = sheet.Cells.Columns[j - startIndex];
                             range.ApplyStyle(dateStyle, dateFlag);
                         }
-                        else if (columns[j - startIndex].Type == "DateTime")
+                        else if (columns[j].Type == "DateTime")
                         {
                             var range = sheet.Cells.Columns[j - startIndex];
                             range.ApplyStyle(dateTimeStyle, dateTimeFlag);
@@ -327,7 +327,7 @@ namespace Aldabex.PollStudio.DAL
             var timezone_offset = survey.TimezoneOffset != null ? (double)survey.TimezoneOffset.Value : 5.5;
 
             AsposeUtil.SetAsposeLicnew();
-            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != false && !x.QuestCode.Contains("StartxDevice") && !x.QuestCode.Contains("M1x") && !x.QuestCode.Contains("M2x") && !x.QuestCode.Contains("M3x") && !x.QuestCode.Contains("M4x") && !x.QuestCode.Contains("M5x") && !x.QuestCode.Contains("M6x") && !x.QuestCode.Contains("M7x") && !x.QuestCode.Contains("M8x") && !x.QuestCode.Contains("M9x") && !x.QuestCode.Contains("M10x") && !x.QuestCode.Contains("M11x") && !x.QuestCode.Contains("N1x") && !x.QuestCode.Contains("N2x") && !x.QuestCode.Contains("N3x") && !x.QuestCode.Contains("O5x") && !x.QuestCode.Contains("End") && !x.QuestCode.Contains("Hidden")).ToList();
+            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != true && !x.QuestCode.Contains("StartxDevice") && !x.QuestCode.Contains("M1x") && !x.QuestCode.Contains("M2x") && !x.QuestCode.Contains("M3x") && !x.QuestCode.Contains("M4x") && !x.QuestCode.Contains("M5x") && !x.QuestCode.Contains("M6x") && !x.QuestCode.Contains("M7x") && !x.QuestCode.Contains("M8x") && !x.QuestCode.Contains("M9x") && !x.QuestCode.Contains("M10x") && !x.QuestCode.Contains("M11x") && !x.QuestCode.Contains("N1x") && !x.QuestCode.Contains("N2x") && !x.QuestCode.Contains("N3x") && !x.QuestCode.Contains("O5x") && !x.QuestCode.Contains("End") && !x.QuestCode.Contains("Hidden")).ToList();
             // For this exact survey code, fixed QTier labels replace whatever labels were loaded.
             // Only the in-memory column list is changed.
             if (SurveyCode == "lorronexproject")
@@ -403,12 +403,12 @@ namespace Aldabex.PollStudio.DAL
                     {
 
                         sheet.Cells[dataStart, j - startIndex].Value = columns[j].Name;
-                        if (columns[j - startIndex].Type == "Date")
+                        if (columns[j].Type == "Date")
                         {
                             var range = sheet.Cells.Columns[j - startIndex];
                             range.ApplyStyle(dateStyle, dateFlag);
                         }
-                        else if (columns[j - startIndex].Type == "DateTime")
+                        else if (columns[j].Type == "DateTime")
                         {
                             var range = sheet.Cells.Columns[j - startIndex];
                             range.ApplyStyle(dateTimeStyle, dateTimeFlag);
@@ -557,7 +557,7 @@ namespace Aldabex.PollStudio.DAL
             AsposeUtil.SetAsposeLicnew();
             // This export keeps every column with no exclusion list or template, always writes the
             // header at row 0, and always saves under BaseDir\Temp.
-            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != false).ToList();
+            var columns = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x => x.Deleted != true).ToList();
             Aspose.Cells.Workbook workbook = new Aspose.Cells.Workbook();
 
             int sheetCount = columns.Count / 16380;
@@ -584,12 +584,12 @@ namespace Aldabex.PollStudio.DAL
                 {
 
                     sheet.Cells[dataStart, j - startIndex].Value = columns[j].Name;
-                    if (columns[j - startIndex].Type == "Date")
+                    if (columns[j].Type == "Date")
                     {
                         var range = sheet.Cells.Columns[j - startIndex];
                         range.ApplyStyle(dateStyle, dateFlag);
                     }
-                    else if (columns[j - startIndex].Type == "DateTime")
+                    else if (columns[j].Type == "DateTime")
                     {
                         var range = sheet.Cells.Columns[j - startIndex];
                         range.ApplyStyle(dateTimeStyle, dateTimeFlag);

@@ -122,6 +122,10 @@ namespace Aldabex.PollStudio.DAL
                     Collection.DeleteMany(filter);
                     throw;
                 }
+                finally
+                {
+                    System.IO.File.Delete(path);
+                }
             }
         }
     }

@@ -175,6 +175,9 @@ namespace Aldabex.PollStudio.DAL
             for (var i = 0; i < directoryFileNames.Count; i++)
             {
                 var fileName = directoryFileNames[i];
+                // A name needs a resp id and a question code, each followed by "_", to be listed.
+                if (fileName.IndexOf("_") == fileName.LastIndexOf("_"))
+                    continue;
                 var respId = fileName.Substring(0, fileName.IndexOf("_"));
                 if (!Regex.IsMatch(respId, @"^\d+$"))
                     continue;

@@ -37,7 +37,7 @@ namespace Aldabex.PollStudio.DAL
             // The offset is in hours and defaults to 5.5 when the survey has none.
             double tzoffset = (s.TimezoneOffset == null) ? (5.5) : (double)s.TimezoneOffset;
 
-            List<VariableLabel> variableLabels = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x=>x.Deleted!=false).ToList();
+            List<VariableLabel> variableLabels = new VariableLabelDAL(SurveyCode).GetQueryable().Where(x=>x.Deleted!=true).ToList();
             // This match is exact, unlike the substring tests used for folders. For this code
             // QTier always gets these four fixed labels, replacing any stored ones.
             if (SurveyCode == "lorronexproject")
@@ -90,8 +90,8 @@ namespace Aldabex.PollStudio.DAL
                     }
                     else
                     {
-                        variable.TextWidth = (varLab.Width != null) ? (int)varLab.Width : 500;
                         SetPropVariable(variable, DataType.Text);
+                        variable.TextWidth = (varLab.Width != null) ? (int)varLab.Width : 500;
                     }
 
                     if (varLab.ValueLabels != null)

@@ -41,7 +41,7 @@ namespace Aldabex.PollStudio.DAL
         {
             var collection = new CrudDAL<Survey>(CollectionName).GetQueryable();
             // The code is matched case-insensitively here, and the file path is built from the
-            // code as the caller passed it.
+            // code as stored.
             var result = collection.FirstOrDefault(x => x.Code.ToLower() == code.ToLower());
             if (result == null)
             {
@@ -51,7 +51,7 @@ namespace Aldabex.PollStudio.DAL
             {
                 ValidateUserPermission(user, result);
             }
-            result.Questionnaire = GetQuestionnaire(code);
+            result.Questionnaire = GetQuestionnaire(result.Code);
             // The session stored on the survey record overrides any session read from the
             // questionnaire file.
             result.Questionnaire.Config.Session = result.Session;
@@ -65,9 +65,9 @@ namespace Aldabex.PollStudio.DAL
                 throw new CustomException("You don't have permission to access this survey");
             }
 
-            // A null survey list allows every survey, but an empty array allows none, unlike
-            // GetList, where an empty list means all of the client's surveys.
-            if (user.SurveyIds != null && !user.SurveyIds.Any(x => x.EqualsIgnoreCase(survey.Code)))
+            // A null or empty survey list allows every survey, as in GetList, where an empty list
+            // means all of the client's surveys.
+            if (user.SurveyIds != null && user.SurveyIds.Length > 0 && !user.SurveyIds.Any(x => x.EqualsIgnoreCase(survey.Code)))
             {
                 throw new CustomException("You don't have permission to access this survey");
             }

@@ -333,11 +333,12 @@ namespace Aldabex.PollStudio.DAL
         }
 
         /// <summary>
-        /// Clears the whole collection before inserting. InsertMany with an empty list throws,
-        /// which happens after the delete has already run.
+        /// Clears the whole collection before inserting. An empty list changes nothing, as
+        /// InsertMany would throw on it after the delete.
         /// </summary>
         public void Save(List<Translation> translations)
         {
+            if (translations.Count == 0) return;
             this.Collection.DeleteMany(new BsonDocument());
             this.Collection.InsertMany(translations);
         }

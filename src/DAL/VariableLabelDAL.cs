@@ -133,14 +133,13 @@ namespace Aldabex.PollStudio.DAL
         {
             var list = new List<VariableLabel>();
             var versioned = SysVars.Where(x => x.Versioned);
-            int order = 1;
+            int order = 100000;
             // The loop starts at 2, so versioned copies exist only for versions 2 through
             // version-1. A version of 2 or less adds nothing.
             for (int v = 2; v < version; v++)
             {
-                // Copies are named "<name>_<v>", so AddVariableToList's numeric-suffix rule would
-                // order them after 99999. Here, however, they get a running order that starts at
-                // 1.
+                // Copies are named "<name>_<v>" and, like AddVariableToList's "sys_" names, are
+                // ordered after 99999, here by a running order that starts at 100000.
                 list.AddRange(versioned.Select(x =>
                     new VariableLabel
                     {
@@ -219,6 +218,7 @@ namespace Aldabex.PollStudio.DAL
             // match the variables that are built. Dropdown single selects fall to the cell form.
             if ((subQuest.Type == QuestionTypeConst.SINGLESELECT && subQuest.Mode != QuestionModeConst.DROPDOWN) ||
                 quest.Mode == QuestionModeConst.DRAGDROP ||
+                quest.Mode == QuestionModeConst.DRAGDROPOLD ||
                 quest.Mode == QuestionModeConst.SLIDER ||
                 quest.Mode == QuestionModeConst.CONSTANTSUMKNOB
                 )
@@ -356,7 +356,7 @@ namespace Aldabex.PollStudio.DAL
 
                             if (choice.Other == true)
                             {
-                                AddVariableToList(list, quest.Code + "_other", quest.Text + " - Verbtim", "Verbtim::" + quest.Text, QuestionTypeConst.OPENEND, quest.Code, null, quest.Max ?? 100);
+                                AddVariableToList(list, quest.Code + "_other", quest.Text + " - Verbtim", "Verbtim::" + quest.Text, VariableTypeConst.TEXT, quest.Code, null, quest.Max ?? 100);
                             }
                         });
 

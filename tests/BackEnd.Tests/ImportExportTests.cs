@@ -24,7 +24,9 @@ namespace BackEnd.Tests
         {
             var header = new object[] { "Name", "UserName", "Email", "Client", "Role", "Password", "Projects" };
             var first = Sheets.Write("Users", header, new object[] { "Kiran", "kiran", "k@example.org", "acme", "admin", "pw1", "S1, S2" });
-            var second = Sheets.Write("Users", header, new object[] { "Kiran K", "kiran", "k@example.org", "acme", "admin", "pw2", "" }, new object[] { "Lata", "lata", "l@example.org", "acme", "admin", "pw3", "S1" });
+            var second = Sheets.Write("Users", header, new object[] { "Kiran K", "kiran", "k@example.org", "acme", "admin", "pw2", "" }, new object[] { "Lata", "lata", "l@example.org", "acme", "admin", "pw3", "S1" }, new object[] { "Mohan", "mohan", "m@example.org", "acme", "admin", "pw4", "" });
+            var saved = new AuthUser { UserName = "mohan", Name = "Mohan" };
+            AuthUserDAL.Save(saved, false);
 
             AuthUserDAL.Import(new FileToUpload { Src = Sheets.Base64(first) });
             Assert.Equal(new[] { "S1", "S2" }, AuthUserDAL.Find("kiran", "pw1").SurveyIds);
@@ -35,6 +37,7 @@ namespace BackEnd.Tests
             AuthUserDAL.Import(new FileToUpload { Src = Sheets.Base64(second) }, true);
             Assert.Equal("Kiran K", AuthUserDAL.GetDetails("kiran").Name);
             Assert.NotNull(AuthUserDAL.Find("kiran", "pw2"));
+            Assert.Equal("m@example.org", AuthUserDAL.GetDetails(saved.Id).Email);
             Assert.Throws<CustomException>(() => AuthUserDAL.Import(null));
         }
 
@@ -113,6 +116,7 @@ namespace BackEnd.Tests
             {
                 new ResponseDAL("EX1").Save(TestDb.Response("uid-1", 1, "2", "4", new[] { 1, 3 }, "fine"));
                 new ResponseDAL("EX1").Save(TestDb.Response("uid-2", 1, "7", "5", new[] { 2 }, new string('r', 300)));
+                new VariableLabelDAL("EX1").Save(new VariableLabel { Name = "Gone", Label = "Deleted variable", Type = "Numeric", Deleted = true });
             }
             _data = new DataDAL("EX1").GetQueryable().ToList();
         }
@@ -145,7 +149,8 @@ namespace BackEnd.Tests
         {
             var sheet = Sheets.Read(Sheets.Temp(new DataDAL("EX1").ExportToExcelcsv(_data)));
 
-            Assert.Equal(new VariableLabelDAL("EX1").GetList().Count, sheet[0].Length);
+            Assert.Equal(new VariableLabelDAL("EX1").GetList().Count - 1, sheet[0].Length);
+            Assert.DoesNotContain("Gone", sheet[0]);
             Assert.Equal(new[] { "4", "5" }, Sheets.Column(sheet, "Q2"));
         }
 
@@ -178,6 +183,7 @@ namespace BackEnd.Tests
             Process.Start(new ProcessStartInfo("pspp-convert", "\"" + sav + "\" \"" + csv + "\"") { UseShellExecute = false }).WaitForExit();
 
             var lines = File.ReadAllLines(csv).Select(x => x.Split(',')).ToArray();
+            Assert.DoesNotContain("Gone", lines[0]);
             Assert.Equal(new[] { "2", "7" }, Sheets.Column(lines, "Q1"));
             Assert.Equal(new[] { "fine", new string('r', 300) }, Sheets.Column(lines, "Q4"));
             Assert.Equal(new[] { "31-01-2024", "31-01-2024" }, Sheets.Column(lines, "sys_start_date"));
@@ -228,6 +234,8 @@ namespace BackEnd.Tests
             Assert.Equal("Stree", dal.GetQueryable().Single().Text);
             dal.Save(new List<Translation> { new Translation { Id = "t1", Text = "a" }, new Translation { Id = "t2", Text = "b" } });
             Assert.Equal(new[] { "t1", "t2" }, dal.GetQueryable().ToList().Select(x => x.Id));
+            dal.Save(new List<Translation>());
+            Assert.Equal(new[] { "t1", "t2" }, dal.GetQueryable().ToList().Select(x => x.Id));
         }
 
         [Fact]
@@ -249,6 +257,7 @@ namespace BackEnd.Tests
 
             File.WriteAllText(Path.Combine(dir, "RenamedFiles", "2_IMG_1.jpg"), "b");
             File.WriteAllText(Path.Combine(dir, "RenamedFiles", "1_IMG_1.jpg"), "a");
+            File.WriteAllText(Path.Combine(dir, "RenamedFiles", "notes.txt"), "n");
             var files = dal.GetMediaFiles(properties, "respIdFrom:2");
             var file = Assert.Single(files);
             Assert.Equal(new object[] { "2_IMG_1.jpg", 2, "uid-2", "IMG", "Image" }, new object[] { file.Name, file.RespId, file.UId, file.QuestCode, file.Type });

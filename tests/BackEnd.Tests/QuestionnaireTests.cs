@@ -77,12 +77,18 @@ namespace BackEnd.Tests
                     Code = "G1", Type = "Grid", Direction = "Row", Text = "Rate",
                     Rows = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1", Text = "Taste", Type = "SingleSelect" }, new ChoiceRowCol { Code = "2", Text = "Price", Type = "MultiSelect" } },
                     Columns = new List<ChoiceRowCol> { Choice("1", "Good"), Choice("2", "Bad") }
+                },
+                new Question
+                {
+                    Code = "G2", Type = "Grid", Mode = "DragDropOld", Direction = "Row", Text = "Order",
+                    Rows = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1", Text = "Taste", Type = "MultiSelect" } },
+                    Columns = new List<ChoiceRowCol> { Choice("1", "First"), Choice("2", "Second") }
                 }
             };
 
             var variables = new VariableLabelDAL("QT").GetPossibleVariables(questions);
 
-            Assert.Equal(new[] { "Q1", "Q1_other", "G1_r1", "G1_r2_c1", "G1_r2_c2" }, variables.Select(x => x.Name));
+            Assert.Equal(new[] { "Q1", "Q1_other", "G1_r1", "G1_r2_c1", "G1_r2_c2", "G2_r1" }, variables.Select(x => x.Name));
             var q1 = variables[0];
             Assert.Equal("Gender", q1.Label);
             Assert.Equal("Numeric", q1.Type);

@@ -24,7 +24,7 @@ namespace BackEnd.Tests
             new SurveyDAL().Save(new Survey { Code = "SV2", ClientId = "acme", Session = "Wave 2" });
 
             Assert.Equal(new[] { "SV2" }, new SurveyDAL().GetList(user).Select(x => x.Code));
-            var survey = new SurveyDAL().GetDetails("SV2", user);
+            var survey = new SurveyDAL().GetDetails("sv2", user);
             Assert.Equal("SV2", survey.Code);
             Assert.Equal("Wave 2", survey.Questionnaire.Config.Session);
             Assert.Equal(new[] { "Q1", "Q2", "Q3", "Q4", "G1", "IMG" }, survey.Questionnaire.Questions.Select(x => x.Code));
@@ -35,11 +35,14 @@ namespace BackEnd.Tests
         public void GetDetails_RefusesAnotherClientsUserAndOneWithoutTheSurvey()
         {
             var otherClient = new AuthUser { ClientId = "globex" };
-            var withoutSurvey = new AuthUser { ClientId = "acme", SurveyIds = new string[0] };
+            var withoutSurvey = new AuthUser { ClientId = "acme", SurveyIds = new[] { "SV2" } };
+            var allOfClient = new AuthUser { ClientId = "acme", SurveyIds = new string[0] };
 
             Assert.Throws<CustomException>(() => new SurveyDAL().GetDetails("SV1", otherClient));
             Assert.Throws<CustomException>(() => new SurveyDAL().GetDetails("SV1", withoutSurvey));
             Assert.NotNull(new SurveyDAL().GetDetails("SV1", new AuthUser { ClientId = "acme", SurveyIds = new[] { "sv1" } }));
+            Assert.Contains("SV1", new SurveyDAL().GetList(allOfClient).Select(x => x.Code));
+            Assert.NotNull(new SurveyDAL().GetDetails("SV1", allOfClient));
         }
 
         [Fact]
