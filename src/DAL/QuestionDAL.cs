@@ -229,8 +229,8 @@ namespace Aldabex.PollStudio.DAL
                         if (itrCode != null)
                         {
                             // This changes the caller's choice object, not a copy. Loop questions
-                            // reach this point only as clones, so each loop item gets its own list
-                            // name.
+                            // reach this point only as clones, and list entries as copies, so each
+                            // loop item gets its own list name.
                             choice.List = choice.List.Replace("#ITR_CODE#", itrCode);
                         }
                         else
@@ -248,7 +248,7 @@ namespace Aldabex.PollStudio.DAL
                             if (ch.List != null)
                             {
                                 List<ChoiceRowCol> chList = new List<ChoiceRowCol>();
-                                chList.Add(ch);
+                                chList.Add(new ChoiceRowCol { List = ch.List, Type = ch.Type, Mode = ch.Mode });
                                 // A list entry that points to another list is expanded recursively
                                 // and spliced into the result at its position.
                                 var cs = BuildChoiceRowCols(chList, questionnaire, itrCode);
@@ -314,7 +314,7 @@ namespace Aldabex.PollStudio.DAL
                 ReusableList ls = questionnaire.Lists.FirstOrDefault(x => x.Code == loop.List);
                 if (ls == null)
                     throw new CustomException("List " + loop.List + " does not exist");
-                var choices = ls.Choices.Where(x => x.Hidden != false).ToList();
+                var choices = ls.Choices.Where(x => x.Hidden != true).ToList();
 
                 List<Question> questions = new List<Question>();
 
@@ -404,8 +404,8 @@ namespace Aldabex.PollStudio.DAL
         }
 
         /// <summary>
-        /// Copies each choice and gives it new Cell objects holding only each cell's code. This
-        /// keeps clones from sharing lists with the source question.
+        /// Copies each choice, its text and its sub-choices, and gives it new Cell objects holding
+        /// only each cell's code. This keeps clones from sharing lists with the source question.
         /// </summary>
         public static List<ChoiceRowCol> CloneChoices(List<ChoiceRowCol> choices)
         {
@@ -416,11 +416,14 @@ namespace Aldabex.PollStudio.DAL
 
                 ChoiceRowCol newcrc = new ChoiceRowCol();
                 newcrc.Code = crc.Code;
+                newcrc.Text = crc.Text;
                 newcrc.Mode = crc.Mode;
                 newcrc.Type = crc.Type;
                 newcrc.List = crc.List;
                 newcrc.Other = crc.Other;
                 newcrc.Exclusive = crc.Exclusive;
+                if (crc.Choices != null)
+                    newcrc.Choices = CloneChoices(crc.Choices);
 
                 newChoices.Add(newcrc);
 

@@ -45,7 +45,7 @@ namespace Aldabex.PollStudio.DAL
                     string respId = filename.Split("_")[0].ToString();
 
                     // Add the filename and Base64 string to the list
-                    base64List.Add(new RespImage { filename = filename, base64 = "data:image/png;base64," + base64String , resp_Id = respId});
+                    base64List.Add(new RespImage { filename = filename, base64 = "data:image/jpeg;base64," + base64String , resp_Id = respId});
 
 
                     
@@ -97,7 +97,7 @@ namespace Aldabex.PollStudio.DAL
                 string startTime = ((BsonValue)doc["sys_start_device"]).ToString();
                 string userType = "USER";
                 string status = ((BsonValue)doc["sys_survey_status"]).ToString();
-                string lastQuest = ((BsonValue)doc["sys_last_quest"]).ToString();
+                string lastQuest = null;
                 try
                 {
                     lastQuest = ((BsonValue)doc["sys_last_quest"]).ToString();
@@ -177,11 +177,11 @@ namespace Aldabex.PollStudio.DAL
 
                     if (!qMap.ContainsKey("sys_start_device") && qMap.ContainsKey("StartxDevice"))
                     {
-                        qMap.Add("sys_start_device", qMap["StartxDevice"]);
+                        qMap.Add("sys_start_device", new Question { Answer = qMap["StartxDevice"].Answer });
                         qMap["sys_start_device"].Code = "sys_start_device";
-                        qMap.Add("sys_start_date", qMap["StartxDevice"]);
+                        qMap.Add("sys_start_date", new Question { Answer = qMap["StartxDevice"].Answer });
                         qMap["sys_start_date"].Code = "sys_start_date";
-                        qMap.Add("sys_start_time", qMap["StartxDevice"]);
+                        qMap.Add("sys_start_time", new Question { Answer = qMap["StartxDevice"].Answer });
                         qMap["sys_start_time"].Code = "sys_start_time";
                     }
                     
@@ -760,7 +760,7 @@ namespace Aldabex.PollStudio.DAL
                 {
                     var name = doc.FirstOrDefault(x => x.Name == q.Code);
                     q.Answers = new List<object>();
-                    if (name.Value != BsonNull.Value)
+                    if (name.Value != null && name.Value != BsonNull.Value)
                     {
                         var pts = name.Value.ToString().CsvToArray<string>();
                         foreach (var pt in pts)
@@ -784,7 +784,7 @@ namespace Aldabex.PollStudio.DAL
                             {
                                 string subQuestVarCode = VarLabelDAL.GetVariableCodeGrid(q, obj, null);
                                 var subVar = answers.FirstOrDefault(x => x.Name == subQuestVarCode);
-                                if (subVar.Value != BsonNull.Value)
+                                if (subVar.Value != null && subVar.Value != BsonNull.Value)
                                 {
                                     obj.Answer = subVar.Value.ToString();
                                 }
@@ -792,7 +792,7 @@ namespace Aldabex.PollStudio.DAL
                             else
                             {
                                 string varPart = q.Direction == "Row" ? "_r" + obj.Code + "_" : "_c" + obj.Code;
-                                var cellAnswres = answers.Where(x => x.Name.Contains(varPart));
+                                var cellAnswres = answers.Where(x => q.Direction == "Row" ? x.Name.Contains(varPart) : x.Name.EndsWith(varPart));
                                 obj.Cells = new List<Cell>();
                                 foreach (var cellAnswer in cellAnswres)
                                 {

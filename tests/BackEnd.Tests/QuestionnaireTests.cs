@@ -18,21 +18,32 @@ namespace BackEnd.Tests
         {
             var questionnaire = new Questionnaire
             {
-                Lists = new List<ReusableList> { new ReusableList { Code = "Brands", Choices = new List<ChoiceRowCol> { Choice("1", "Alpha"), Choice("2", "Beta") } } },
+                Lists = new List<ReusableList>
+                {
+                    new ReusableList { Code = "Brands", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1", Text = "Alpha", Hidden = false }, Choice("2", "Beta"), new ChoiceRowCol { Code = "3", Text = "Gamma", Hidden = true } } },
+                    new ReusableList { Code = "Sizes1", Choices = new List<ChoiceRowCol> { Choice("11", "Alpha small") } },
+                    new ReusableList { Code = "Sizes2", Choices = new List<ChoiceRowCol> { Choice("21", "Beta small") } },
+                    new ReusableList { Code = "Sizes", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { List = "Sizes#ITR_CODE#" } } },
+                    new ReusableList { Code = "Pack1", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { List = "Sizes" } } },
+                    new ReusableList { Code = "Pack2", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { List = "Sizes" } } }
+                },
                 Questions = new List<Question>
                 {
                     new Question { Code = "Q1", Type = "SingleSelect", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { List = "Brands" }, Choice("9", "None") } },
-                    new Question { Code = "Q2", Type = "OpenEnd" },
-                    new Question { Code = "Q3", Type = "OpenEnd" }
+                    new Question { Code = "Q2", Type = "SingleSelect", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1", Text = "Yes", Choices = new List<ChoiceRowCol> { Choice("11", "Often") } } } },
+                    new Question { Code = "Q3", Type = "SingleSelect", Choices = new List<ChoiceRowCol> { new ChoiceRowCol { List = "Pack#ITR_CODE#" } } }
                 },
                 Loops = new List<Loop> { new Loop { From = "Q2", To = "Q3", List = "Brands" } }
             };
 
             QuestionDAL.FormatQuestionnaire(questionnaire);
 
-            Assert.Equal(new[] { "1", "2", "9" }, questionnaire.Questions[0].Choices.Select(x => x.Code));
+            Assert.Equal(new[] { "1", "2", "3", "9" }, questionnaire.Questions[0].Choices.Select(x => x.Code));
             Assert.Equal("Beta", questionnaire.Questions[0].Choices[1].Text);
             Assert.Equal(new[] { "Q1", "Q2x1", "Q3x1", "Q2x2", "Q3x2" }, questionnaire.Questions.Select(x => x.Code));
+            Assert.Equal("Yes", questionnaire.Questions[3].Choices[0].Text);
+            Assert.Equal("Often", questionnaire.Questions[3].Choices[0].Choices[0].Text);
+            Assert.Equal(new[] { "Alpha small", "Beta small" }, new[] { questionnaire.Questions[2], questionnaire.Questions[4] }.Select(x => x.Choices.Single().Text));
         }
 
         [Fact]

@@ -49,7 +49,9 @@ namespace BackEnd.Tests
         public void Save_UpdatesByRespIdAndSyncsByUid()
         {
             TestDb.MakeSurvey("RS2");
-            int respId = Save("RS2", TestDb.Response("uid-a", 0, "1", "3", new int[0]));
+            var first = TestDb.Response("uid-a", 0, "1", "3", new int[0]);
+            first["sys_last_quest"].Answer = null;
+            int respId = Save("RS2", first);
 
             new ResponseDAL("RS2").Save(TestDb.Response("uid-a", 1, "2", "5", new[] { 2 }, respId: respId));
             Assert.Equal(respId, Save("RS2", TestDb.Response("uid-a", 1, "2", "2", new[] { 3 }, "synced"), true));
@@ -97,6 +99,51 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void Save_GivesEachStartFieldItsOwnValueFromStartxDeviceInAProjectSurvey()
+        {
+            TestDb.MakeSurvey("anubhavproject1");
+            var map = TestDb.Response("uid-p", 1, "1", "3", new int[0]);
+            foreach (var key in new[] { "sys_start_device", "sys_start_date", "sys_start_time" })
+                map.Remove(key);
+            map["StartxDevice"] = new Question { Code = "StartxDevice", Type = "OpenEnd", Answer = "2024-01-31T10:00:00Z" };
+
+            var doc = new DataDAL("anubhavproject1").GetDetails(Save("anubhavproject1", map, true));
+
+            Assert.Equal(new DateTime(2024, 1, 31, 10, 0, 0, DateTimeKind.Utc), doc["sys_start_device"].ToUniversalTime());
+            Assert.Equal("31-01-2024", doc["sys_start_date"].AsString);
+            Assert.Equal("10:00:00 AM", doc["sys_start_time"].AsString);
+            Assert.Equal("2024-01-31T10:00:00Z", doc["StartxDevice"].AsString);
+        }
+
+        [Fact]
+        public void GetFilledResponses_SkipsFieldsTheRecordLacksAndReadsEachGridColumnApart()
+        {
+            var questionnaire = new Questionnaire
+            {
+                Config = new SurveyConfig(),
+                Questions = new List<Question>
+                {
+                    new Question { Code = "HS", Type = "HotSpot" },
+                    new Question { Code = "G", Type = "Grid", Direction = "Row", Rows = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1", Type = "SingleSelect" }, new ChoiceRowCol { Code = "2", Type = "SingleSelect" } }, Columns = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1" } } },
+                    new Question { Code = "K", Type = "Grid", Direction = "Column", Rows = new List<ChoiceRowCol> { new ChoiceRowCol { Code = "1" } }, Columns = Enumerable.Range(1, 10).Select(x => new ChoiceRowCol { Code = x.ToString(), Type = "OpenEnd" }).ToList() }
+                }
+            };
+            Directory.CreateDirectory(FileUtil.GetProjectDir("RS9"));
+            File.WriteAllText(Path.Combine(FileUtil.GetProjectDir("RS9"), "RS9.json"), Newtonsoft.Json.JsonConvert.SerializeObject(questionnaire));
+            new SurveyDAL().Save(new Survey { Code = "RS9" });
+            var record = new BsonDocument { { "_id", 1 }, { "sys_uid", "uid-k" }, { "G_r1", 1 } };
+            for (int c = 1; c <= 10; c++)
+                record["K_r1_c" + c] = "a" + c;
+            new DataDAL("RS9").Collection.InsertOne(record);
+
+            var questions = new ResponseDAL("RS9").GetFilledResponses("sys_uid", "uid-k").GetQuestionMap();
+
+            Assert.Empty(questions["HS"].Answers);
+            Assert.Equal(new[] { "1", null }, questions["G"].Rows.Select(x => x.Answer));
+            Assert.Equal(new[] { "1=a1" }, questions["K"].Columns[0].Cells.Select(x => x.Code + "=" + x.Answer));
+        }
+
+        [Fact]
         public void CheckQuotaAndSaveOrders_MarkTheQuotaAndStoreTheOrder()
         {
             TestDb.MakeSurvey("RS5");
@@ -131,7 +178,7 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { "12_Q5", "13_Q5" }, images.Select(x => x.filename));
             Assert.Equal(new[] { "12", "13" }, images.Select(x => x.resp_Id));
-            Assert.Equal("data:image/png;base64,AQID", images[0].base64);
+            Assert.Equal("data:image/jpeg;base64,AQID", images[0].base64);
         }
 
         [Fact]
