@@ -180,11 +180,14 @@ namespace Aldabex.PollStudio.Helpers
                     // first one can move its position.
                     MemoryStream msImage = new MemoryStream();
                     ms.CopyTo(msImage);
+                    ms.Position = 0;
+                    msImage.Position = 0;
                     System.Drawing.Image img = new System.Drawing.Bitmap(ms);
                     image = new Aspose.Pdf.Image
                     {
                         ImageStream = msImage
                     };
+                    img.Dispose();
                     image.FixHeight = (int)300;
                     image.Margin = new MarginInfo(5, 5, 5, 5);
                     page.Paragraphs.Add(image);

@@ -112,9 +112,12 @@ namespace Aldabex.PollStudio.Helpers
         }
 
 
+        /// <summary>
+        /// The document's values in field order, each converted to T.
+        /// </summary>
         public static T[] ToArray<T>(this BsonDocument doc)
         {
-            var take = doc.AsBsonArray.Select(x => (T)Convert.ChangeType(x, typeof(T))).ToArray(); 
+            var take = doc.Values.Select(x => (T)Convert.ChangeType(x, typeof(T))).ToArray(); 
             return take;
         }
 

@@ -147,6 +147,7 @@ namespace Aldabex.PollStudio.Helpers
                 }
                 dt.Data.Add(Row);
             }
+            dr.Close();
 
             return dt;
         }
@@ -287,9 +288,9 @@ namespace Aldabex.PollStudio.Helpers
             foreach (var ff in ffs)
             {
                 var fff = ff.Split(':').Select(x => x.Trim()).ToArray();
-                // Entries with a blank key or value are skipped. The check on the key comes first,
-                // so a blank entry never reaches the value index.
-                if (fff[0] != "" && fff[1] != "")
+                // Entries with a blank key or value, or without a colon, are skipped. The checks
+                // come first, so a blank entry or a lone name never reaches the value index.
+                if (fff[0] != "" && fff.Length > 1 && fff[1] != "")
                 {
                     // With no include list, every field is kept. Otherwise only exact,
                     // case-sensitive key matches are kept.

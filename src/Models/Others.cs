@@ -148,9 +148,9 @@ namespace Aldabex.PollStudio.Models
     public class CustomException : Exception
     {
         /// <summary>
-        /// This property hides Exception.InnerException. Code that holds the object as a plain
-        /// Exception reads the base property, which stays null because only the message is passed
-        /// to base.
+        /// This property hides Exception.InnerException. Both it and the base property hold the
+        /// cause passed to the constructor, so code that holds the object as a plain Exception
+        /// sees it too.
         /// </summary>
         public Exception InnerException { get; set; }
         public string Reference { get; set; }
@@ -159,7 +159,7 @@ namespace Aldabex.PollStudio.Models
         {
             
         }
-        public CustomException(string error, Exception ex = null, string reference = null) : base(error)
+        public CustomException(string error, Exception ex = null, string reference = null) : base(error, ex)
         {
             InnerException = ex;
             Reference = reference;

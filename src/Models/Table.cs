@@ -72,11 +72,13 @@ namespace Aldabex.PollStudio.Models
                 }
             }
             Table tab = (Table)this.Clone();
+            // The clone gets its own lists and banners, so the merge leaves this table as it was.
+            tab.Stubs = new List<Stub>(Stubs);
+            tab.Banners = Banners.Select(x => new Banner { Id = x.Id, Name = x.Name, Color = x.Color, Base = x.Base, Index = x.Index, Values = new List<DataPoint>(x.Values) }).ToList();
             foreach (Stub stub in table2.Stubs)
             {
-                // This match is exact and case-sensitive, unlike the cell keys, so "Yes" and "yes"
-                // become two stubs that share one cell.
-                var tmp = tab.Stubs.Find(x => x.Name == stub.Name);
+                // Names match as the cell keys do, ignoring case and outer spaces.
+                var tmp = tab.Stubs.Find(x => x.Name.ToLower().Trim() == stub.Name.ToLower().Trim());
                 if (tmp == null)
                 {
                     // Only the identity is copied; this stub's cells come from the dictionary
@@ -87,7 +89,7 @@ namespace Aldabex.PollStudio.Models
 
             foreach (Banner banner in table2.Banners)
             {
-                var tmp = tab.Banners.Find(x => x.Name == banner.Name);
+                var tmp = tab.Banners.Find(x => x.Name.ToLower().Trim() == banner.Name.ToLower().Trim());
                 if (tmp == null)
                 {
                     // New banners start with empty Values and are filled in the loop below.

@@ -71,12 +71,15 @@ namespace BackEnd.Tests
         {
             var page = new Aspose.Pdf.Page();
 
-            AsposePdfUtil.AddImagesPdf(page, MakePng());
+            var png = MakePng();
+            AsposePdfUtil.AddImagesPdf(page, png);
             AsposePdfUtil.AddImagesPdf(page, "/nonexistent/image.png");
 
             var image = Assert.IsType<Aspose.Pdf.Image>(Assert.Single(page.Paragraphs));
             Assert.Equal(300, image.FixHeight);
-            Assert.True(image.ImageStream.Length > 0);
+            var read = new MemoryStream();
+            image.ImageStream.CopyTo(read);
+            Assert.Equal(File.ReadAllBytes(png), read.ToArray());
         }
     }
 }

@@ -47,6 +47,7 @@ namespace BackEnd.Tests
                 var dtable = SqlData.SelectDTable(new MySqlCommand("SELECT id, name FROM " + _table + " ORDER BY id", con));
                 Assert.Equal(new[] { "id", "name" }, dtable.Fields);
                 Assert.Equal(new object[] { 2, null }, dtable.Data[1]);
+                Assert.Equal(2L, Convert.ToInt64(new MySqlCommand("SELECT COUNT(*) FROM " + _table, con).ExecuteScalar()));
             }
             using (var con = new MySqlConnection(SqlData.ConString))
                 Assert.Equal(2, SqlData.Select("SELECT * FROM " + _table, con).Rows.Count);

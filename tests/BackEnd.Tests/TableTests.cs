@@ -31,10 +31,12 @@ namespace BackEnd.Tests
 
             var merged = table1.Merge(table2);
 
-            Assert.Equal(new[] { "Yes", "No", "yes ", "Maybe" }, merged.Stubs.Select(x => x.Name));
-            Assert.Equal(new[] { "Male", "Female", " male" }, merged.Banners.Select(x => x.Name));
-            Assert.Equal(new double[] { 1, 2, 1, 5 }, merged.Banners[0].Values.Select(x => x.Value));
-            Assert.Equal(new double[] { 3, 0, 3, 4 }, merged.Banners[1].Values.Select(x => x.Value));
+            Assert.Equal(new[] { "Yes", "No", "Maybe" }, merged.Stubs.Select(x => x.Name));
+            Assert.Equal(new[] { "Male", "Female" }, merged.Banners.Select(x => x.Name));
+            Assert.Equal(new double[] { 1, 2, 5 }, merged.Banners[0].Values.Select(x => x.Value));
+            Assert.Equal(new double[] { 3, 0, 4 }, merged.Banners[1].Values.Select(x => x.Value));
+            Assert.Equal(new[] { "Yes", "No" }, table1.Stubs.Select(x => x.Name));
+            Assert.Equal(new double[] { 1, 2 }, Assert.Single(table1.Banners).Values.Select(x => x.Value));
         }
 
         [Fact]

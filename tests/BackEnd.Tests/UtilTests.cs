@@ -20,7 +20,7 @@ namespace BackEnd.Tests
         [Fact]
         public void GetFilters_KeepsIncludedKeysAndRejoinsAColonInAValue()
         {
-            var filters = Util.GetFilters("respIdFrom:3; t:10:30; other:x; blank:", "respIdFrom", "t", "blank");
+            var filters = Util.GetFilters("respIdFrom:3; t:10:30; other:x; blank:; lonely", "respIdFrom", "t", "blank", "lonely");
 
             Assert.Equal(new Dictionary<string, string> { { "respIdFrom", "3" }, { "t", "10:30" } }, filters);
         }
@@ -39,6 +39,16 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void CustomException_ShowsItsCauseAsAPlainException()
+        {
+            var cause = new System.InvalidOperationException("cause");
+
+            System.Exception ex = new CustomException("Error while updating schema", cause);
+
+            Assert.Same(cause, ex.InnerException);
+        }
+
+        [Fact]
         public void BsonReaders_GiveNullOrDefaultForMissingAndNullFields()
         {
             var doc = new BsonDocument { { "a", 5 }, { "n", BsonNull.Value } };
@@ -52,6 +62,7 @@ namespace BackEnd.Tests
             Assert.Equal(5L, doc.GetValue<long>("a"));
             Assert.Null(doc.GetValue<string>("n"));
             Assert.Equal(new Dictionary<string, double> { { "x", 1.5 }, { "y", 2 } }, new BsonDocument { { "x", 1.5 }, { "y", 2 } }.ToStringDoubleDictionary());
+            Assert.Equal(new[] { 5, 7 }, new BsonDocument { { "a", 5 }, { "b", 7 } }.ToArray<int>());
         }
 
         [Fact]
