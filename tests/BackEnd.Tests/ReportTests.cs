@@ -125,6 +125,7 @@ namespace BackEnd.Tests
             Assert.Equal("1=1 2=2 3=0", Figures(helper.CountAcross(V("Q2"), V("Q1"), thoseResponding: false)));
             Assert.Equal("Q3_1=1/50%/b2 Q3_2=0/b2 Q3_3=0/b2", Figures(helper.PercMultiResp(brands)));
             Assert.Equal("Q3_1=1/33.33%/b3 Q3_2=0/b3 Q3_3=0/b3", Figures(helper.PercMultiResp(brands, thoseResponding: false)));
+            Assert.Equal("1=0/b2 0=1/50%/b2 =1/50%/b2", Figures(helper.CrossTab(V("Q3_1"), V("sys_user_id"), new BsonDocument("Q1", 2))["int1"]));
         }
 
         [Fact]
@@ -141,6 +142,7 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "Yes", "No" }, table.Banners.Select(x => x.Name));
             Assert.Equal(new int?[] { 3, 2 }, table.Banners.Select(x => x.Base));
             Assert.Equal(new[] { "Male", "Female", "Other" }, table.Stubs.Select(x => x.Name));
+            Assert.Equal(new int?[] { 2, 2 }, _helper.PercCrossTabTable(V("sys_language"), V("Q1")).Banners.Select(x => x.Base));
         }
 
         [Fact]
@@ -169,6 +171,8 @@ namespace BackEnd.Tests
             Assert.Equal(new int?[] { 3, 2, 5, 0 }, table.Banners.Select(x => x.Base));
             Assert.Equal(new double[] { 2, 0, 2, 0 }, table.Banners.Select(x => x.Values[0].Value));
             Assert.Equal("Q1", table.stubVar);
+            Assert.Equal(new[] { "Yes", "Good", "Bad" }, _helper.CrossTabTable(V("Q1"), null, null, banners, excludedCrossVarValues: new[] { "0" }).Banners.Select(x => x.Name));
+            Assert.Equal(new[] { "Yes", "No", "Good" }, _helper.CrossTabTable(V("sys_language"), null, null, banners).Banners.Select(x => x.Name));
         }
 
         [Fact]
@@ -183,7 +187,7 @@ namespace BackEnd.Tests
 
             var result = _helper.FreqSingleResponse2(V("Q1"), null, null, groups);
 
-            Assert.Equal(9, result.Count);
+            Assert.Equal(3, result.Count);
             Assert.Equal("1=2/66.67%/b3 2=1/33.33%/b3 3=0/b3", Figures(result["0"]));
             Assert.Equal("1=0/b4 2=4/100%/b4 3=0/b4", Figures(result["1"]));
             Assert.Equal("Male", result["0"]["1"].QuestText);

@@ -40,6 +40,19 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void AddStubToTable_GivesANewBannerOneValuePerStub()
+        {
+            var helper = new DataHelper("QT");
+            var table = helper.DictToTableKeyAsBanner(new Dictionary<string, DataPoint> { { "1", new DataPoint { Value = 5, Label = "Male" } } }, new Stub { Name = "Tea" });
+
+            helper.AddStubToTable(table, new Dictionary<string, DataPoint> { { "1", new DataPoint { Value = 6 } }, { "2", new DataPoint { Value = 7 } } }, new Stub { Name = "Coffee" });
+
+            Assert.Equal(new[] { "1", "2" }, table.Banners.Select(x => x.Id));
+            Assert.Equal(new double[] { 5, 6 }, table.Banners[0].Values.Select(x => x.Value));
+            Assert.Equal(new double[] { 0, 7 }, table.Banners[1].Values.Select(x => x.Value));
+        }
+
+        [Fact]
         public void MergeStubsByName_SumsTheNamedStubsIntoTheFirst()
         {
             var table = MakeTable(new[] { "A", "B", "C" }, MakeBanner("Total", 1, 2, 4), MakeBanner("Male", 0, 1, 1));

@@ -106,7 +106,7 @@ namespace PollStudioHelpers.Helpers
 
         /// <summary>
         /// Counts every record that passes the filters. If nothing matches, the group stage returns
-        /// no document and the GetValue call on the null result fails instead of returning 0.
+        /// no document, and GetValue on the null result gives 0.
         /// </summary>
         public double CountAll(BsonDocument filters = null)
         {
@@ -158,7 +158,7 @@ namespace PollStudioHelpers.Helpers
                         }
                     ));
             agg = agg.Group(group);
-            // As in CountAll, an empty match leaves results null, and the loop below then fails.
+            // As in CountAll, an empty match leaves results null, and GetValue then gives 0.
             var results = agg.ToList().FirstOrDefault();
             var ret = new Dictionary<string, DataPoint>();
             foreach (VariableLabel v in variables)
@@ -529,7 +529,7 @@ namespace PollStudioHelpers.Helpers
                     
                     if (variable.ValueLabels[i] != null)
                     {
-                        foreach (var cvl in variable.ValueLabels)
+                        var cvl = variable.ValueLabels[i];
                             {
                                // A row belongs to a cross value when the first _id part matches
                                // it. At least two _id parts are required so that rows where the
@@ -552,7 +552,7 @@ namespace PollStudioHelpers.Helpers
         /// <summary>
         /// Counts, for each variable, the records whose value is among values, which defaults to
         /// {1}, the usual code for a ticked option. One value uses $eq and several use $in. An
-        /// empty match leaves results null and fails in the loop.
+        /// empty match leaves results null, and every count is then 0.
         /// </summary>
         public Dictionary<string, DataPoint> FreqMultiResp(List<VariableLabel> variables, BsonDocument filters = null,
             int[] values = null)
@@ -703,13 +703,12 @@ namespace PollStudioHelpers.Helpers
         }
 
         /// <summary>
-        /// Passes null for values, so the percentages are always worked out for code 1 whatever
-        /// values the caller gives.
+        /// Percentages of the given codes, code 1 when values is null.
         /// </summary>
         public Table PercMultiRespTable(List<VariableLabel> variables, BsonDocument filters = null,
             int[] values = null, string[] excludedVarValues = null, bool suppressZeroValues = true)
         {
-            var dict = PercMultiResp(variables, filters, null);
+            var dict = PercMultiResp(variables, filters, values);
             var table = DictToTableKeyAsStub(dict, new Banner { Id = "Perc" },
                 excludedVarValues, suppressZeroValues);
             return table;
@@ -803,7 +802,7 @@ namespace PollStudioHelpers.Helpers
                     }
                     var perc = GetPercent(count, cSum);
                     var _id = r == null ? "" : r["_id"][1].ToString();
-                    dict.Add(index.ToString(), new DataPoint { Value = count, Label = _id, Perc = perc, Base = cSum, QuestText = crossVar.Label });
+                    dict.Add(index.ToString(), new DataPoint { Value = count, Label = _id, Perc = perc, Base = cSum, QuestText = crossVar.Label, Name = crossVarKey });
                     index++;
                 }
             }
@@ -822,7 +821,7 @@ namespace PollStudioHelpers.Helpers
                     }
                     var count = rs == null ? 0 : rs.GetValue<double>("count");
                     var perc = GetPercent(count, cSum);
-                    dict.Add(vl.Value.ToString(), new DataPoint { Value = count, Label = vl.Label, Perc = perc, Base = cSum, QuestText = crossVar.Label });
+                    dict.Add(vl.Value.ToString(), new DataPoint { Value = count, Label = vl.Label, Perc = perc, Base = cSum, QuestText = crossVar.Label, Name = crossVarKey });
                 }
                 var sum = list.FirstOrDefault(x => x["_id"][0].ToString() == crossVarKey && x["_id"].AsBsonDocument.Count() == 1);
                 if (sum != null)
@@ -837,7 +836,7 @@ namespace PollStudioHelpers.Helpers
                         cSum += c;
                     }
                     var perc = GetPercent(count, cSum);
-                    if (count > 0) dict.Add("", new DataPoint { Value = count, Label = "No Answer", Perc = perc, Base = cSum });
+                    if (count > 0) dict.Add("", new DataPoint { Value = count, Label = "No Answer", Perc = perc, Base = cSum, Name = crossVarKey });
                 }
             }
             else
@@ -846,7 +845,7 @@ namespace PollStudioHelpers.Helpers
                 {
                     var key = r["_id"][1].ToString();
                     var value = r.GetValue<double>("count");
-                    dict.Add(key, new DataPoint { Value = value });
+                    dict.Add(key, new DataPoint { Value = value, QuestText = crossVar.Label, Name = crossVarKey });
                 }
             }
 
@@ -917,9 +916,9 @@ namespace PollStudioHelpers.Helpers
                 var keys = results.Select(x => x["_id"][0].ToString()).Distinct();
                 foreach (string key in keys)
                 {
-                    // This branch does not require two _id parts, so records without a variable
-                    // value also pass into FillCrossVarSubKeys as crossVarRecords.
-                    var list = results.Where(x => x["_id"][0].ToString() == key).ToList();
+                    // As above, two _id parts are required, so records without a variable value
+                    // reach FillCrossVarSubKeys only through results, as its "No Answer" row.
+                    var list = results.Where(x => x["_id"][0].ToString() == key && x["_id"].AsBsonDocument.Count() >= 2).ToList();
                     var vdict = FillCrossVarSubKeys(variable, key, results, list);
                     if (vdict.Keys.Count > 0)
                         dict.Add(key, vdict);
@@ -993,7 +992,8 @@ namespace PollStudioHelpers.Helpers
             Table table = null;
             foreach (string key in dict.Keys)
             {
-                if (excludedCrossVarValues != null && excludedCrossVarValues.Contains(key))
+                // The keys are positions; each point carries its cross value in Name.
+                if (excludedCrossVarValues != null && excludedCrossVarValues.Contains(dict[key].ElementAt(0).Value.Name))
                     continue;
                 var banner = new Banner {Id = key };
                 var values = dict[key];
@@ -1022,7 +1022,7 @@ namespace PollStudioHelpers.Helpers
                 {
                     banner.Name = valueLabel.Label;
                     banner.Color = valueLabel.Color;
-                    banner.Base = Convert.ToInt32(values["1"].Base);
+                    banner.Base = Convert.ToInt32(values.ElementAt(0).Value.Base);
                 }
                 if (table == null)
                     table = DictToTableKeyAsStub(values, banner, excludedVarValues, false);
@@ -1174,8 +1174,7 @@ namespace PollStudioHelpers.Helpers
 
         /// <summary>
         /// Adds a stub row, creating banners for unknown keys with one empty value for each
-        /// existing stub. A new banner's Id is left unset, so the lookup below finds no key for it,
-        /// and dict[null] throws. The row therefore only works when every key already has a banner.
+        /// earlier stub. A banner without a value for the row gets an empty DataPoint.
         /// </summary>
         public Table AddStubToTable(Table table, Dictionary<string, DataPoint> dict, Stub stub)
         {
@@ -1185,9 +1184,9 @@ namespace PollStudioHelpers.Helpers
                 var banner = table.Banners.FirstOrDefault(x => x.Id == key);
                 if (banner == null)
                 {
-                    banner = new Banner {Name = key};
+                    banner = new Banner {Id = key, Name = key};
                     table.Banners.Add(banner);
-                    table.Stubs.ForEach(s =>
+                    table.Stubs.Where(s => s != stub).ToList().ForEach(s =>
                     {
                         banner.Values.Add(new DataPoint());
                     });
@@ -1196,7 +1195,7 @@ namespace PollStudioHelpers.Helpers
             table.Banners.ForEach(banner =>
             {
                 var key = dict.Keys.FirstOrDefault(x => x == banner.Id);
-                banner.Values.Add(dict[key]);
+                banner.Values.Add(key != null ? dict[key] : new DataPoint());
             });
             return table ?? new Table();
         }
