@@ -118,7 +118,7 @@ namespace Aldabex.PollStudio.DAL
         {
             get
             {
-                var dir = AppSettingDAL.GetString("BASE_DIR");
+                var dir = AppSettingDAL.GetString(AppSettingConst.BASE_DIR);
                 return dir;
             }
         }
@@ -138,7 +138,7 @@ namespace Aldabex.PollStudio.DAL
         {
             get
             {
-                var dir = AppSettingDAL.GetString("TEMPLATES_DIR");
+                var dir = AppSettingDAL.GetString(AppSettingConst.TEMPLATES_DIR);
                 return dir;
             }
         }

@@ -147,7 +147,7 @@ namespace Aldabex.PollStudio.DAL
                     // A GUID in the file name keeps uploads at the same time from writing over
                     // each other.
                     var fileName = "Users_" + Guid.NewGuid().ToString() + ".xlsx";
-                    var filePath = FileUtil.SaveFile(bytes, fileName, "Temp");
+                    var filePath = FileUtil.SaveFile(bytes, fileName, DirConst.TEMP);
                     using (var wb = new Aspose.Cells.Workbook(filePath))
                     {
                         var dt = AsposeUtil.GetDataTableFromExcel(wb);

@@ -312,7 +312,7 @@ namespace Aldabex.PollStudio.DAL
                 filename = FileUtil.JoinPaths("D://Raw Survey Data//Raw Data//QR Survey Data", outputName);
             }
             else { 
-               filename = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", outputName);
+               filename = FileUtil.JoinPaths(FileUtil.BaseDir, DirConst.TEMP, outputName);
 
             }
             workbook.Save(filename);
@@ -541,7 +541,7 @@ namespace Aldabex.PollStudio.DAL
             }
             else
             {
-                filename = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", outputName);
+                filename = FileUtil.JoinPaths(FileUtil.BaseDir, DirConst.TEMP, outputName);
 
             }
             workbook.Save(filename);
@@ -635,7 +635,7 @@ namespace Aldabex.PollStudio.DAL
             }
             var outputName = FileUtil.AppendTimeStamp(SurveyCode + ".xlsx");
 
-            var filename = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", outputName);
+            var filename = FileUtil.JoinPaths(FileUtil.BaseDir, DirConst.TEMP, outputName);
             workbook.Save(filename);
 
             return outputName;
@@ -760,7 +760,7 @@ namespace Aldabex.PollStudio.DAL
             }
 
             var outputName = FileUtil.AppendTimeStamp("ExportExcel.xlsx");
-            var filename = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", outputName);
+            var filename = FileUtil.JoinPaths(FileUtil.BaseDir, DirConst.TEMP, outputName);
             workbook.Save(filename);
             return outputName;
         }

@@ -69,7 +69,7 @@ namespace Aldabex.PollStudio.DAL
                 // A GUID file name keeps imports that run at the same time from overwriting each
                 // other's temp file.
                 var fileName = "Trans_" + Guid.NewGuid() + ".xlsx";
-                var path = FileUtil.SaveFile(bytes, fileName, "Temp");
+                var path = FileUtil.SaveFile(bytes, fileName, DirConst.TEMP);
 
                 try
                 {

@@ -197,7 +197,7 @@ namespace Aldabex.PollStudio.DAL
             else if (SurveyCode.Contains("lorronexqr"))
                 path = FileUtil.JoinPaths("D://Raw Survey Data//Raw Data//QR Survey Data", spssFilePath);
             else
-                path = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", spssFilePath);
+                path = FileUtil.JoinPaths(FileUtil.BaseDir, DirConst.TEMP, spssFilePath);
 
 
 
@@ -337,8 +337,8 @@ namespace Aldabex.PollStudio.DAL
             }
             else
             {
-                docPath = FileUtil.JoinPaths(FileUtil.BaseDir , "Temp", spssFile);
-                wdataPath = FileUtil.JoinPaths(FileUtil.BaseDir,"Temp", excelFile);
+                docPath = FileUtil.JoinPaths(FileUtil.BaseDir , DirConst.TEMP, spssFile);
+                wdataPath = FileUtil.JoinPaths(FileUtil.BaseDir,DirConst.TEMP, excelFile);
             }
 
             List<string> variableLabels = GetVariableLabelsFromSpss(docPath);

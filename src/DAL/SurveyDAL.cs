@@ -90,10 +90,10 @@ namespace Aldabex.PollStudio.DAL
             collection.ReplaceOne(Builders<Survey>.Filter.Eq("_id", survey.Code), survey, new UpdateOptions { IsUpsert = true });
         }
 
-        public List<FileInfo> GetFilesInfo(string surveyCode, string dir = "ProjectAssets", string extension = null, DateTime? lastAccessTime = null)
+        public List<FileInfo> GetFilesInfo(string surveyCode, string dir = DirConst.PROJECT_FILES, string extension = null, DateTime? lastAccessTime = null)
         {
             string path = null;
-            if (dir == null || dir == "ProjectAssets")
+            if (dir == null || dir == DirConst.PROJECT_FILES)
                 path = FileUtil.GetProjectAssetsDir(surveyCode);
             else
                 path = FileUtil.JoinPaths(AppSettingDAL.BaseDir, dir);
@@ -102,7 +102,7 @@ namespace Aldabex.PollStudio.DAL
             // Only caller-named directories are checked against the base directory; the default
             // assets directory skips this check. Without it, a value containing ".." could list
             // files outside the base directory.
-            if (dir != null && dir != "ProjectAssets" && !IsInsideDir(AppSettingDAL.BaseDir, path))
+            if (dir != null && dir != DirConst.PROJECT_FILES && !IsInsideDir(AppSettingDAL.BaseDir, path))
                 return new List<FileInfo>();
             var dirInfo = new DirectoryInfo(path);
             var q = "*";

@@ -208,7 +208,7 @@ namespace Aldabex.PollStudio.DAL
             wb.Worksheets[0].AutoFitRows();
 
             string fileName = FileUtil.AppendTimeStamp("Translations_" + _surveyCode + ".xlsx");
-            string filePath = FileUtil.JoinPaths(AppSettingDAL.BaseDir, "Temp", fileName);
+            string filePath = FileUtil.JoinPaths(AppSettingDAL.BaseDir, DirConst.TEMP, fileName);
 
             wb.Save(filePath);
 
@@ -257,7 +257,7 @@ namespace Aldabex.PollStudio.DAL
             {
                 var bytes = FileUtil.Base64ToBytesArray(file.Src);
                 var name = "Trans_" + Guid.NewGuid().ToString() + ".xlsx";
-                var path = FileUtil.SaveFile(bytes, name, "Temp");
+                var path = FileUtil.SaveFile(bytes, name, DirConst.TEMP);
                 
                 using (var wb = new Workbook(path))
                 {

@@ -30,7 +30,7 @@ namespace Aldabex.PollStudio.Helpers
                 message = HttpUtility.UrlEncode(message);
 
                 if (api == null)
-                    api = Aldabex.PollStudio.DAL.AppSettingDAL.GetString("SMS_API");
+                    api = AppSettingDAL.GetString(AppSettingConst.SMS_API);
 
                 // Settings store query separators as ';'; #MOBILE_NOS# and #MESSAGE# are
                 // placeholders in the URL template.

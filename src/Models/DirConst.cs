@@ -1,8 +1,7 @@
 namespace Aldabex.PollStudio.Models
 {
     /// <summary>
-    /// Folder names under the base directory. TranslationDAL writes "Temp" as a literal rather than
-    /// using TEMP.
+    /// Folder names under the base directory.
     /// </summary>
     public static class DirConst
     {
