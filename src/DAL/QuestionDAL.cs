@@ -190,8 +190,8 @@ namespace Aldabex.PollStudio.DAL
         /// </summary>
         public static void FormatQuestion(Question quest, Questionnaire questionnaire, string itrCode = null)
         {
-            if (quest.Type == "DartBoard")
-                quest.Direction = "Row";
+            if (quest.Type == QuestionTypeConst.DARTBOARD)
+                quest.Direction = GridQuestionDirectionConst.ROW;
 
             if (quest.Choices != null)
             {

@@ -227,9 +227,9 @@ namespace Aldabex.PollStudio.DAL
                     {
                         if(sVar.Name == "sys_elapsed_time" || sVar.Name== "sys_start_date" || sVar.Name == "sys_start_time" || sVar.Name == "sys_end_date" || sVar.Name == "sys_end_time")
                             doc_k[questCode] = qMap[questCode].Answer;
-                        else if (sVar.Type == "Numeric")
+                        else if (sVar.Type == VariableTypeConst.NUMERIC)
                             doc_k[questCode] = Convert.ToInt32(qMap[questCode].Answer);
-                        else if (sVar.Type == "Date")
+                        else if (sVar.Type == VariableTypeConst.DATE)
                             doc_k[questCode] = DateTime.Parse(qMap[questCode].Answer);
                         else
                             doc_k[questCode] = qMap[questCode].Answer;
@@ -237,7 +237,7 @@ namespace Aldabex.PollStudio.DAL
                 }
                 if (questCode.StartsWith("sys_disp_other"))
                 {
-                    var v = new VariableLabel { Name = questCode, Label = "Disposition Remarks", Type = "Text" };
+                    var v = new VariableLabel { Name = questCode, Label = "Disposition Remarks", Type = VariableTypeConst.TEXT };
                     sysData.Add(v);
                 }
             }
@@ -332,7 +332,7 @@ namespace Aldabex.PollStudio.DAL
             {
                 string questCode = qMap.Keys.ElementAt(i);
                 var quest = qMap[questCode];
-                if ((quest.Type == "Image" || quest.Type == "Signature") && !isSync)
+                if ((quest.Type == QuestionTypeConst.IMAGE || quest.Type == QuestionTypeConst.SIGNATURE) && !isSync)
                     new InterviewFileDAL(SurveyCode).UploadBase64File(quest, userId, respId);
 
             }
@@ -384,7 +384,7 @@ namespace Aldabex.PollStudio.DAL
 
         public void CreateResponses(BsonDocument doc, Question quest)
         {
-            if (quest.Type == "OpenEnd")
+            if (quest.Type == QuestionTypeConst.OPENEND)
             {
                 if (!string.IsNullOrEmpty(quest.Answer))
                 {
@@ -392,11 +392,11 @@ namespace Aldabex.PollStudio.DAL
                         quest.Answer = quest.PrependToAnswer + quest.Answer;
                     if (!string.IsNullOrEmpty(quest.AppendToAnswer))
                         quest.Answer = quest.Answer + quest.AppendToAnswer;
-                    if (quest.Mode == "Numeric")
+                    if (quest.Mode == QuestionModeConst.NUMERIC)
                         doc[quest.Code] = Convert.ToDouble(quest.Answer);
-                    else if (quest.Mode == "Scroll" || quest.Mode == "PlusMinus")
+                    else if (quest.Mode == QuestionModeConst.SCROLL || quest.Mode == QuestionModeConst.PLUSMINUS)
                         doc[quest.Code] = Convert.ToInt32(quest.Answer);
-                    else if (quest.Mode == "Date" || quest.Mode == "DateTime")
+                    else if (quest.Mode == QuestionModeConst.DATE || quest.Mode == QuestionModeConst.DATETIME)
                         doc[quest.Code] = quest.Answer;
                     else
                         doc[quest.Code] = quest.Answer;
@@ -404,7 +404,7 @@ namespace Aldabex.PollStudio.DAL
                 else
                     doc[quest.Code] = BsonNull.Value;
             }
-            if (quest.Type == "Image" || quest.Type == "Signature")
+            if (quest.Type == QuestionTypeConst.IMAGE || quest.Type == QuestionTypeConst.SIGNATURE)
             {
                 if (quest.Attachment != null)
                 {
@@ -415,7 +415,7 @@ namespace Aldabex.PollStudio.DAL
                     doc[quest.Code] = BsonNull.Value;
                 }
             }
-            if (quest.Type == "AudioRecording")
+            if (quest.Type == QuestionTypeConst.AUDIORECORDING)
             {
                 if (quest.Answer != null)
                 {
@@ -426,7 +426,7 @@ namespace Aldabex.PollStudio.DAL
                     doc[quest.Code] = BsonNull.Value;
                 }
             }
-            else if (quest.Type == "SingleSelect")
+            else if (quest.Type == QuestionTypeConst.SINGLESELECT)
             {
                 if (!string.IsNullOrEmpty(quest.Answer))
                 {
@@ -443,7 +443,7 @@ namespace Aldabex.PollStudio.DAL
                         doc[quest.Code + "_other"] = BsonNull.Value;
                 }
             }
-            else if (quest.Type == "Scroll")
+            else if (quest.Type == QuestionTypeConst.SCROLL)
             {
                 if (!string.IsNullOrEmpty(quest.Answer))
                 {
@@ -454,7 +454,7 @@ namespace Aldabex.PollStudio.DAL
                     doc[quest.Code] = BsonNull.Value;
                 }
             }
-            else if (quest.Type == "MultiSelect")
+            else if (quest.Type == QuestionTypeConst.MULTISELECT)
             {
                 if (quest.Choices == null)
                 {
@@ -483,7 +483,7 @@ namespace Aldabex.PollStudio.DAL
                     }
                 });
             }
-            else if (quest.Type == "OpenEndLoop")
+            else if (quest.Type == QuestionTypeConst.OPENENDLOOP)
             {
                 if (quest.Choices == null)
                 {
@@ -507,7 +507,7 @@ namespace Aldabex.PollStudio.DAL
                     }
                 });
             }
-            else if (quest.Type == "Ranking")
+            else if (quest.Type == QuestionTypeConst.RANKING)
             {
                 quest.Choices.ForEach(choice =>
                 {
@@ -524,7 +524,7 @@ namespace Aldabex.PollStudio.DAL
                     }
                 });
             }
-            else if (quest.Type == "HotSpot")
+            else if (quest.Type == QuestionTypeConst.HOTSPOT)
             {
                 if (quest.Answers != null && quest.Answers.Count > 0)
                 {
@@ -534,9 +534,9 @@ namespace Aldabex.PollStudio.DAL
                 else
                     doc[quest.Code] = BsonNull.Value;
             }
-            else if (quest.Type == "Grid" || quest.Type == "DartBoard")
+            else if (quest.Type == QuestionTypeConst.GRID || quest.Type == QuestionTypeConst.DARTBOARD)
             {
-                List<ChoiceRowCol> subQuests = quest.Direction == "Row" ? quest.Rows : quest.Columns;
+                List<ChoiceRowCol> subQuests = quest.Direction == GridQuestionDirectionConst.ROW ? quest.Rows : quest.Columns;
                 if (subQuests == null)
                 {
                     Logger.Log("Please check why subquests null while saving RespId " + doc["sys_resp_id"] + " question " + quest.Code);
@@ -544,7 +544,7 @@ namespace Aldabex.PollStudio.DAL
                 }
                 foreach (var subQuest in subQuests)
                 {
-                    if ((subQuest.Type == "SingleSelect" && subQuest.Mode != "DropDown") || quest.Mode == "DragDrop" || quest.Mode == "ConstantSumKnob")
+                    if ((subQuest.Type == QuestionTypeConst.SINGLESELECT && subQuest.Mode != QuestionModeConst.DROPDOWN) || quest.Mode == QuestionModeConst.DRAGDROP || quest.Mode == QuestionModeConst.CONSTANTSUMKNOB)
                     {
                         string subQuestVarCode = VarLabelDAL.GetVariableCodeGrid(quest, subQuest, null);
                         if (!string.IsNullOrEmpty(subQuest.Answer))
@@ -556,7 +556,7 @@ namespace Aldabex.PollStudio.DAL
                     {
                         foreach (var cell in subQuest.Cells)
                         {
-                            if (subQuest.Mode == "ConstantSum")
+                            if (subQuest.Mode == QuestionModeConst.CONSTANTSUM)
                             {
                                 string cellVar = VarLabelDAL.GetVariableCodeGrid(quest, subQuest, cell.Code);
 
@@ -567,7 +567,7 @@ namespace Aldabex.PollStudio.DAL
                                 else
                                     doc[cellVar] = BsonNull.Value;
                             }
-                            else if (subQuest.Type == "MultiSelect")
+                            else if (subQuest.Type == QuestionTypeConst.MULTISELECT)
                             {
                                 string cellVar = VarLabelDAL.GetVariableCodeGrid(quest, subQuest, cell.Code);
 
@@ -578,7 +578,7 @@ namespace Aldabex.PollStudio.DAL
                                 else
                                     doc[cellVar] = BsonNull.Value;
                             }
-                            else if (subQuest.Type == "SingleSelect" && subQuest.Mode == "DropDown")
+                            else if (subQuest.Type == QuestionTypeConst.SINGLESELECT && subQuest.Mode == QuestionModeConst.DROPDOWN)
                             {
                                 string cellVar = VarLabelDAL.GetVariableCodeGrid(quest, subQuest, cell.Code);
 
@@ -587,13 +587,13 @@ namespace Aldabex.PollStudio.DAL
                                 else
                                     doc[cellVar] = BsonNull.Value;
                             }
-                            else if (subQuest.Type == "OpenEnd" || subQuest.Mode == "ConstantSum")
+                            else if (subQuest.Type == QuestionTypeConst.OPENEND || subQuest.Mode == QuestionModeConst.CONSTANTSUM)
                             {
                                 string cellVar = VarLabelDAL.GetVariableCodeGrid(quest, subQuest, cell.Code);
 
                                 if (!string.IsNullOrEmpty(cell.Answer))
                                 {
-                                    if (subQuest.Mode == "Numeric" || subQuest.Mode == "ConstantSum")
+                                    if (subQuest.Mode == QuestionModeConst.NUMERIC || subQuest.Mode == QuestionModeConst.CONSTANTSUM)
                                         doc[cellVar] = Convert.ToDouble(cell.Answer);
                                     else
                                         doc[cellVar] = cell.Answer;
@@ -697,13 +697,13 @@ namespace Aldabex.PollStudio.DAL
             }
             foreach (var q in quest.Questions)
             {
-                if (q.Type == "OpenEnd" || q.Type == "SingleSelect")
+                if (q.Type == QuestionTypeConst.OPENEND || q.Type == QuestionTypeConst.SINGLESELECT)
                 {
                     string answer = doc.GetString(q.Code);
                     if (!string.IsNullOrEmpty(answer))
                     {
                         q.Answer = answer;
-                        if (q.Type == "SingleSelect")
+                        if (q.Type == QuestionTypeConst.SINGLESELECT)
                         {
                             q.Choices = new List<ChoiceRowCol>();
                             string otherAnswer = doc.GetString(q.Code + "_other");
@@ -722,7 +722,7 @@ namespace Aldabex.PollStudio.DAL
                         }
                     }
                 }
-                else if (q.Type == "MultiSelect")
+                else if (q.Type == QuestionTypeConst.MULTISELECT)
                 {
                     var names = doc.Names.Where(x => x.StartsWith(q.Code + "_"));
                     q.Choices = new List<ChoiceRowCol>();
@@ -743,7 +743,7 @@ namespace Aldabex.PollStudio.DAL
                         }
                     }
                 }
-                else if (q.Type == "Ranking")
+                else if (q.Type == QuestionTypeConst.RANKING)
                 {
                     var names = doc.Names.Where(x => x.StartsWith(q.Code + "_"));
                     q.Choices = new List<ChoiceRowCol>();
@@ -756,7 +756,7 @@ namespace Aldabex.PollStudio.DAL
                         }
                     }
                 }
-                else if (q.Type == "HotSpot")
+                else if (q.Type == QuestionTypeConst.HOTSPOT)
                 {
                     var name = doc.FirstOrDefault(x => x.Name == q.Code);
                     q.Answers = new List<object>();
@@ -772,15 +772,15 @@ namespace Aldabex.PollStudio.DAL
                         }
                     }
                 }
-                else if (q.Type == "Grid" || q.Type == "DartBoard")
+                else if (q.Type == QuestionTypeConst.GRID || q.Type == QuestionTypeConst.DARTBOARD)
                 {
                     var answers = doc.Where(x => x.Name.StartsWith(q.Code + "_")).ToList();
                     if (answers.Count > 0)
                     {
-                        List<ChoiceRowCol> subQuests = q.Direction == "Row" ? q.Rows : q.Columns;
+                        List<ChoiceRowCol> subQuests = q.Direction == GridQuestionDirectionConst.ROW ? q.Rows : q.Columns;
                         subQuests.ForEach(obj =>
                         {
-                            if (obj.Type == "SingleSelect" && obj.Mode != "DropDown")
+                            if (obj.Type == QuestionTypeConst.SINGLESELECT && obj.Mode != QuestionModeConst.DROPDOWN)
                             {
                                 string subQuestVarCode = VarLabelDAL.GetVariableCodeGrid(q, obj, null);
                                 var subVar = answers.FirstOrDefault(x => x.Name == subQuestVarCode);
@@ -791,15 +791,15 @@ namespace Aldabex.PollStudio.DAL
                             }
                             else
                             {
-                                string varPart = q.Direction == "Row" ? "_r" + obj.Code + "_" : "_c" + obj.Code;
-                                var cellAnswres = answers.Where(x => q.Direction == "Row" ? x.Name.Contains(varPart) : x.Name.EndsWith(varPart));
+                                string varPart = q.Direction == GridQuestionDirectionConst.ROW ? "_r" + obj.Code + "_" : "_c" + obj.Code;
+                                var cellAnswres = answers.Where(x => q.Direction == GridQuestionDirectionConst.ROW ? x.Name.Contains(varPart) : x.Name.EndsWith(varPart));
                                 obj.Cells = new List<Cell>();
                                 foreach (var cellAnswer in cellAnswres)
                                 {
                                     var cellAnswerStr = cellAnswer.Name;
                                     var cellCode = cellAnswerStr.Replace(q.Code, "").Replace(varPart, "").Replace("_", "").Replace("r", "").Replace("c", "");
                                     Cell cell = new Cell { Code = cellCode };
-                                    if (obj.Type == "MultiSelect")
+                                    if (obj.Type == QuestionTypeConst.MULTISELECT)
                                     {
                                         if (cellAnswer.Value == 1)
                                             cell.Selected = true;
@@ -830,10 +830,10 @@ namespace Aldabex.PollStudio.DAL
                 {
                     Code = v,
                     Answer = doc.GetString(v),
-                    Type = "OpenEnd"
+                    Type = QuestionTypeConst.OPENEND
                 };
                 if (!v.StartsWith("sys_last_quest"))
-                    q.Mode = "Numeric";
+                    q.Mode = QuestionModeConst.NUMERIC;
                 quest.Questions.Add(q);
             }
 

@@ -81,7 +81,7 @@ namespace Aldabex.PollStudio.DAL
                     }
                     else variable.Label = variable.Name;
 
-                    if (varLab.Type == "Numeric")
+                    if (varLab.Type == VariableTypeConst.NUMERIC)
                     {
                         // SetPropVariable gives numeric variables a new, empty ValueLabels
                         // dictionary, so it must run before the labels are added below or they
@@ -170,7 +170,7 @@ namespace Aldabex.PollStudio.DAL
                             // the current culture.
                             list[i][j] = convertTime.ToString("hh:mm:ss tt");
                         }
-                        else if (varLab.Type == "Date" && varLab.Name.StartsWith("sys_"))
+                        else if (varLab.Type == VariableTypeConst.DATE && varLab.Name.StartsWith("sys_"))
                         {
                             DateTime convertTime = Convert.ToDateTime(list[i][j]);
                             convertTime = convertTime.ToUniversalTime();
@@ -252,7 +252,7 @@ namespace Aldabex.PollStudio.DAL
                     else
                     {
                         list[i][j] = value.ToString();
-                        if (varLab.Type == "Date" && varLab.Name.StartsWith("sys_"))
+                        if (varLab.Type == VariableTypeConst.DATE && varLab.Name.StartsWith("sys_"))
                         {
                             DateTime convertTime = Convert.ToDateTime(list[i][j]);
                             convertTime = convertTime.ToUniversalTime();

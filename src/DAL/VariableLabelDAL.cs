@@ -349,7 +349,7 @@ namespace Aldabex.PollStudio.DAL
                                 // Each choice that has a quota gets a numeric tracking variable
                                 // named "<quest>Quota<choice>", with 1 meaning QuotaLeft and 2
                                 // meaning QuotaFull.
-                                var varLabel2 = AddVariableToList(list, quest.Code + "Quota" + choice.Code, quest.Code + "Quota" + choice.Code, quest.Code + "Quota" + choice.Code, "Numeric", quest.Code + "Quota" + choice.Code, quest.Quota, quest.Max ?? 3000);
+                                var varLabel2 = AddVariableToList(list, quest.Code + "Quota" + choice.Code, quest.Code + "Quota" + choice.Code, quest.Code + "Quota" + choice.Code, VariableTypeConst.NUMERIC, quest.Code + "Quota" + choice.Code, quest.Quota, quest.Max ?? 3000);
                                 AddValueLabel(varLabel2, "1", "QuotaLeft");
                                 AddValueLabel(varLabel2, "2", "QuotaFull");
                             }
@@ -369,7 +369,7 @@ namespace Aldabex.PollStudio.DAL
                 }
                 else if (quest.Type == QuestionTypeConst.HOTSPOT || quest.Type == QuestionTypeConst.IMAGE)
                 {
-                    AddVariableToList(list, quest.Code, quest.Text, quest.Text, "Text", quest.Code);
+                    AddVariableToList(list, quest.Code, quest.Text, quest.Text, VariableTypeConst.TEXT, quest.Code);
                 }
                 else if (quest.Type == QuestionTypeConst.MULTISELECT || quest.Type == QuestionTypeConst.RANKING)
                 {
@@ -377,13 +377,13 @@ namespace Aldabex.PollStudio.DAL
                     {
                         if (choice.IsHeader != true)
                         {
-                            VariableLabel varLabel = AddVariableToList(list, quest.Code + "_" + choice.Code, choice.Text, choice.Text + "::" + quest.Text, "Numeric", quest.Code, choice.Quota);
+                            VariableLabel varLabel = AddVariableToList(list, quest.Code + "_" + choice.Code, choice.Text, choice.Text + "::" + quest.Text, VariableTypeConst.NUMERIC, quest.Code, choice.Quota);
                             AddValueLabel(varLabel, "1", "Yes");
                             AddValueLabel(varLabel, "0", "No");
 
                             if (quest.Type == QuestionTypeConst.MULTISELECT && choice.Other == true)
                             {
-                                AddVariableToList(list, quest.Code + "_" + choice.Code + "_other", choice.Text + "-Verbtim", "Verbtim::" + choice.Text + "::" + quest.Text, "Text", quest.Code, null, choice.Max ?? 100);
+                                AddVariableToList(list, quest.Code + "_" + choice.Code + "_other", choice.Text + "-Verbtim", "Verbtim::" + choice.Text + "::" + quest.Text, VariableTypeConst.TEXT, quest.Code, null, choice.Max ?? 100);
                             }
                         }
                     }
@@ -429,7 +429,7 @@ namespace Aldabex.PollStudio.DAL
                             quest.Mode == QuestionModeConst.CONSTANTSUMKNOB)
                         {
                             string variableCode = GetVariableCodeGrid(quest, obj);
-                            VariableLabel varLabel = AddVariableToList(list, variableCode, obj.Text, obj.Text + "::" + quest.Text, "Numeric", quest.Code, obj.Quota);
+                            VariableLabel varLabel = AddVariableToList(list, variableCode, obj.Text, obj.Text + "::" + quest.Text, VariableTypeConst.NUMERIC, quest.Code, obj.Quota);
                             answers.ForEach(ans => AddValueLabel(varLabel, ans.Code, ans.Text, ans.Quota));
                         }
                         else
