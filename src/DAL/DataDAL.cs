@@ -272,7 +272,7 @@ namespace Aldabex.PollStudio.DAL
                                     }
                                     else if (columns[col].Name == "sys_LOI")
                                     {
-                                        sheet.Cells[row + 1, col - startIndex].PutValue(Convert.ToString(val), true);
+                                        sheet.Cells[row + 1, col - startIndex].PutValue(val, true);
                                     }
                                 }
                             }
@@ -284,7 +284,7 @@ namespace Aldabex.PollStudio.DAL
                                 double dblval;
                                 bool p = double.TryParse(val, out dblval);
                                 if (p)
-                                    sheet.Cells[row + 1, col - startIndex].PutValue(Convert.ToString(val), true);
+                                    sheet.Cells[row + 1, col - startIndex].PutValue(val, true);
                             }
                             else
                                 sheet.Cells[row + 1, col - startIndex].Value = val;
@@ -514,7 +514,7 @@ namespace Aldabex.PollStudio.DAL
                                 // Here a Numeric value that does not parse is still written as
                                 // text, unlike in ExportToExcel.
                                 if (p)
-                                    sheet.Cells[row + 1, col - startIndex].PutValue(Convert.ToString(val), true);
+                                    sheet.Cells[row + 1, col - startIndex].PutValue(val, true);
                                 else
                                     sheet.Cells[row + 1, col - startIndex].Value = val;
                             }
@@ -624,7 +624,7 @@ namespace Aldabex.PollStudio.DAL
                                 double dblval;
                                 bool p = double.TryParse(val, out dblval);
                                 if (p)
-                                    sheet.Cells[row + 1, col - startIndex].PutValue(Convert.ToString(val), true);
+                                    sheet.Cells[row + 1, col - startIndex].PutValue(val, true);
                             }
                             else
                                 sheet.Cells[row + 1, col - startIndex].Value = val;
@@ -808,7 +808,7 @@ namespace Aldabex.PollStudio.DAL
                                 // saved as 42.0. Anything else is kept as trimmed text.
                                 bool p = float.TryParse(val, out var n);
                                 if (val != null)
-                                    data.Add(new BsonElement(MongoDbUtil.FormatColumnName(col), p ? (BsonValue)Convert.ToDouble(val) : val.ToString().Trim()));
+                                    data.Add(new BsonElement(MongoDbUtil.FormatColumnName(col), p ? (BsonValue)Convert.ToDouble(val) : val.Trim()));
                             }
                         }
                         dataList.Add(data);

@@ -93,7 +93,7 @@ namespace Aldabex.PollStudio.DAL
                                 // Values are stored as trimmed strings whatever the cell type. Two
                                 // headers that format to the same name overwrite each other, and
                                 // the later column wins.
-                                if (str != null) dataR[columnName] = str.ToString().Trim();
+                                if (str != null) dataR[columnName] = str.Trim();
                                 else dataR[columnName] = BsonNull.Value;
                             }
 

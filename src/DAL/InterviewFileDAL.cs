@@ -80,7 +80,7 @@ namespace Aldabex.PollStudio.DAL
         public void RenameMediaFiles(List<DataProperties> lstData)
         {                     
             string _filesDir = FileUtil.GetInterviewFilesDir(_surveyCode);
-            if (_surveyCode.ToString().Contains("anubhavproject"))
+            if (_surveyCode.Contains("anubhavproject"))
             {
                 _filesDir = "D:\\Raw Survey Data\\Audio Files\\"+ _surveyCode+"\\InterviewFiles";
             }
@@ -118,7 +118,7 @@ namespace Aldabex.PollStudio.DAL
                         var extension = f.fName.Split(".")[1];
 
                         if(extension == "jpg")
-                        newFile = _filesDir + "\\RenamedFiles\\" + f.fName.Replace(f.fName, f.IdxRespid.ToString() + "_" + f.S1.ToString() + "_" + f.Namaxresp.ToString().Trim(' ') + "_" + f.S12b.ToString() + "." + extension.ToString());
+                        newFile = _filesDir + "\\RenamedFiles\\" + f.fName.Replace(f.fName, f.IdxRespid.ToString() + "_" + f.S1.ToString() + "_" + f.Namaxresp.Trim(' ') + "_" + f.S12b.ToString() + "." + extension);
                     }
 
                     if (_surveyCode == "GleeNoodles")
@@ -132,11 +132,11 @@ namespace Aldabex.PollStudio.DAL
                                 new NameValue() { Name = "Bangalore", Value = "5" },
                                 new NameValue() { Name = "Chennai", Value = "6" },
                             };
-                        var city = Convert.ToString(filters.Where((NameValue x) => x.Value == s3.ToString()).Select((NameValue x) => x.Name).FirstOrDefault());
+                        var city = filters.Where(x => x.Value == s3.ToString()).Select(x => x.Name).FirstOrDefault();
 
                         if (!string.IsNullOrEmpty(city))
                         {
-                            newFile = newFile.Insert(newFile.LastIndexOf("_"), "_" + city.ToString());
+                            newFile = newFile.Insert(newFile.LastIndexOf("_"), "_" + city);
                         }                            
                         else
                             newFile = null;
@@ -159,7 +159,7 @@ namespace Aldabex.PollStudio.DAL
             var filterDict = Util.GetFilters(filters);
             List<InterviewFile> files = new List<InterviewFile>();
             string _filesDir = FileUtil.GetInterviewFilesDir(_surveyCode);
-            if (_surveyCode.ToString().Contains("anubhavproject"))
+            if (_surveyCode.Contains("anubhavproject"))
             {
                 _filesDir = "D:\\Raw Survey Data\\Audio Files\\" + _surveyCode + "\\InterviewFiles";
             }
@@ -185,14 +185,14 @@ namespace Aldabex.PollStudio.DAL
                 var start = fileName.IndexOf("_") + 1;
                 var end = fileName.LastIndexOf("_") - start;
                 var questId = fileName.Substring(start, end);
-                var sysUplid = lstData.Where((DataProperties x) => x.SysRespId == Convert.ToInt32(respId)).Select((DataProperties x) => x.SysUid).FirstOrDefault();
-                var syncedDate = lstData.Where((DataProperties x) => x.SysRespId == Convert.ToInt32(respId)).Select((DataProperties x) => x.SyncedDate).FirstOrDefault();
+                var sysUplid = lstData.Where(x => x.SysRespId == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
+                var syncedDate = lstData.Where(x => x.SysRespId == Convert.ToInt32(respId)).Select(x => x.SyncedDate).FirstOrDefault();
 
-                var type = lstFileType.Where((FileType x) => x.Extension == Path.GetExtension(fileName).Substring(1)).Select((FileType x) => x.Name).FirstOrDefault();
+                var type = lstFileType.Where(x => x.Extension == Path.GetExtension(fileName).Substring(1)).Select(x => x.Name).FirstOrDefault();
 
                 if (_surveyCode == "eclipse2")
                 {
-                    sysUplid = lstData.Where((DataProperties x) => Convert.ToInt32(x.IdxRespid) == Convert.ToInt32(respId)).Select((DataProperties x) => x.SysUid).FirstOrDefault();
+                    sysUplid = lstData.Where(x => Convert.ToInt32(x.IdxRespid) == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
                 }
 
 
@@ -207,7 +207,7 @@ namespace Aldabex.PollStudio.DAL
                                 new NameValue() { Name = "Bangalore", Value = "5" },
                                 new NameValue() { Name = "Chennai", Value = "6" },
                             };
-                    filters1.ForEach((Action<NameValue>)delegate (NameValue x)
+                    filters1.ForEach(x =>
                     {
                         questId = questId.Replace("_" + x.Name, "");
                     });
@@ -227,19 +227,19 @@ namespace Aldabex.PollStudio.DAL
             }
 
             if (filterDict.ContainsKey("respIdFrom"))
-                files = files.Where((InterviewFile x) => x.RespId >= Convert.ToInt32((string)filterDict["respIdFrom"])).ToList();
+                files = files.Where(x => x.RespId >= Convert.ToInt32(filterDict["respIdFrom"])).ToList();
 
             if (filterDict.ContainsKey("respIdTo"))
-                files = files.Where((InterviewFile x) => x.RespId <= Convert.ToInt32((string)filterDict["respIdTo"])).ToList();
+                files = files.Where(x => x.RespId <= Convert.ToInt32(filterDict["respIdTo"])).ToList();
 
             if (filterDict.ContainsKey("selectedFileType"))
-                files = files.Where((InterviewFile x) => x.Type == Convert.ToString(filterDict["selectedFileType"])).ToList();
+                files = files.Where(x => x.Type == filterDict["selectedFileType"]).ToList();
 
             if (filterDict.ContainsKey("dateFrom"))
-                files = files.Where((InterviewFile x) => x.SyncedDate >= Convert.ToDateTime(filterDict["dateFrom"])).ToList();
+                files = files.Where(x => x.SyncedDate >= Convert.ToDateTime(filterDict["dateFrom"])).ToList();
 
             if (filterDict.ContainsKey("dateTo"))
-                files = files.Where((InterviewFile x) => x.SyncedDate <= Convert.ToDateTime(filterDict["dateTo"])).ToList();
+                files = files.Where(x => x.SyncedDate <= Convert.ToDateTime(filterDict["dateTo"])).ToList();
 
 
             return files;

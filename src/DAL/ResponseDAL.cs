@@ -42,7 +42,7 @@ namespace Aldabex.PollStudio.DAL
 
                     
 
-                    string respId = filename.Split("_")[0].ToString();
+                    string respId = filename.Split("_")[0];
 
                     // Add the filename and Base64 string to the list
                     base64List.Add(new RespImage { filename = filename, base64 = "data:image/jpeg;base64," + base64String , resp_Id = respId});
@@ -94,13 +94,13 @@ namespace Aldabex.PollStudio.DAL
                 }
 
 
-                string startTime = ((BsonValue)doc["sys_start_device"]).ToString();
+                string startTime = doc["sys_start_device"].ToString();
                 string userType = "USER";
-                string status = ((BsonValue)doc["sys_survey_status"]).ToString();
+                string status = doc["sys_survey_status"].ToString();
                 string lastQuest = null;
                 try
                 {
-                    lastQuest = ((BsonValue)doc["sys_last_quest"]).ToString();
+                    lastQuest = doc["sys_last_quest"].ToString();
                 }
                 catch
                 {
@@ -126,8 +126,8 @@ namespace Aldabex.PollStudio.DAL
                     DateTime endDateTime = Convert.ToDateTime(end);
                     TimeSpan timeDifference = endDateTime - startDateTime;
                     qMap["sys_elapsed_time"].Answer = timeDifference.Days + "D:" + timeDifference.Hours + "H:" + timeDifference.Minutes + "M:" + timeDifference.Seconds + "S";
-                    qMap["sys_end_date"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
-                    qMap["sys_end_time"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().AddHours(5.5).ToString("hh:mm:ss tt");
+                    qMap["sys_end_date"].Answer = endDateTime.ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
+                    qMap["sys_end_time"].Answer = endDateTime.ToUniversalTime().AddHours(5.5).ToString("hh:mm:ss tt");
                 }
 
             }
@@ -139,10 +139,10 @@ namespace Aldabex.PollStudio.DAL
                 DateTime endDateTime = Convert.ToDateTime(end);
                 TimeSpan timeDifference = endDateTime - startDateTime;
                 qMap["sys_elapsed_time"].Answer = "0D:0H:0M:5S";
-                qMap["sys_start_date"].Answer = Convert.ToDateTime(startDateTime).ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
-                qMap["sys_start_time"].Answer = Convert.ToDateTime(startDateTime).ToUniversalTime().AddHours(5.5).ToString("hh:mm:ss tt");
-                qMap["sys_end_date"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
-                qMap["sys_end_time"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().AddHours(5.5).AddSeconds(5).ToString("hh:mm:ss tt");
+                qMap["sys_start_date"].Answer = startDateTime.ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
+                qMap["sys_start_time"].Answer = startDateTime.ToUniversalTime().AddHours(5.5).ToString("hh:mm:ss tt");
+                qMap["sys_end_date"].Answer = endDateTime.ToUniversalTime().AddHours(5.5).ToString("dd-MM-yyyy");
+                qMap["sys_end_time"].Answer = endDateTime.ToUniversalTime().AddHours(5.5).AddSeconds(5).ToString("hh:mm:ss tt");
             }
             
 
@@ -198,10 +198,10 @@ namespace Aldabex.PollStudio.DAL
                             qMap["sys_survey_status"].Answer = "3";
                         }
                         qMap["sys_elapsed_time"].Answer = timeDifference.Days + "D:" + timeDifference.Hours + "H:" + timeDifference.Minutes + "M:" + timeDifference.Seconds + "S";
-                        qMap["sys_start_date"].Answer = Convert.ToDateTime(startDateTime).ToUniversalTime().ToString("dd-MM-yyyy");
-                        qMap["sys_start_time"].Answer = Convert.ToDateTime(startDateTime).ToUniversalTime().ToString("hh:mm:ss tt");
-                        qMap["sys_end_date"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().ToString("dd-MM-yyyy");
-                        qMap["sys_end_time"].Answer = Convert.ToDateTime(endDateTime).ToUniversalTime().ToString("hh:mm:ss tt");
+                        qMap["sys_start_date"].Answer = startDateTime.ToUniversalTime().ToString("dd-MM-yyyy");
+                        qMap["sys_start_time"].Answer = startDateTime.ToUniversalTime().ToString("hh:mm:ss tt");
+                        qMap["sys_end_date"].Answer = endDateTime.ToUniversalTime().ToString("dd-MM-yyyy");
+                        qMap["sys_end_time"].Answer = endDateTime.ToUniversalTime().ToString("hh:mm:ss tt");
                     }
 
                 }

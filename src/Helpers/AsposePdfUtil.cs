@@ -188,7 +188,7 @@ namespace Aldabex.PollStudio.Helpers
                         ImageStream = msImage
                     };
                     img.Dispose();
-                    image.FixHeight = (int)300;
+                    image.FixHeight = 300;
                     image.Margin = new MarginInfo(5, 5, 5, 5);
                     page.Paragraphs.Add(image);
                 }
