@@ -62,8 +62,7 @@ namespace Aldabex.PollStudio.DAL
         {
             // A missing setting gives "" here, since Convert.ToString of null returns an empty
             // string.
-            string Value = Convert.ToString(AppSettingDAL.GetValue(variable));
-            return Value;
+            return Convert.ToString(AppSettingDAL.GetValue(variable));
 
         }
 
@@ -72,8 +71,7 @@ namespace Aldabex.PollStudio.DAL
             object val = AppSettingDAL.GetValue(variable);
             if (val == null)
                 return null;
-            int Value = Convert.ToInt32(val);
-            return Value;
+            return Convert.ToInt32(val);
         }
 
         public static bool? GetBoolean(string variable)
@@ -81,8 +79,7 @@ namespace Aldabex.PollStudio.DAL
             object val = AppSettingDAL.GetValue(variable);
             if (val == null)
                 return null;
-            bool Value = Convert.ToBoolean(val);
-            return Value;
+            return Convert.ToBoolean(val);
         }
 
         public static float? GetFloat(string variable)

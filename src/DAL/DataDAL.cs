@@ -222,8 +222,8 @@ namespace Aldabex.PollStudio.DAL
                             if (value1 != null && value2 != null)
                             {
                                 DateTime i1, i2;
-                                bool ii = DateTime.TryParse(value1.ToString(), out i1);
-                                bool ii2 = DateTime.TryParse(value2.ToString(), out i2);
+                                DateTime.TryParse(value1.ToString(), out i1);
+                                DateTime.TryParse(value2.ToString(), out i2);
                                 TimeSpan Date = (i2 - i1);
                                 value = Date.Days + "D:" + Date.Hours + "H:" + Date.Minutes + "M:" + Date.Seconds + "S";
                             }
@@ -236,8 +236,8 @@ namespace Aldabex.PollStudio.DAL
                             if (value1 != null && value2 != null)
                             {
                                 DateTime i1, i2;
-                                bool ii = DateTime.TryParse(value1.ToString(), out i1);
-                                bool ii2 = DateTime.TryParse(value2.ToString(), out i2);
+                                DateTime.TryParse(value1.ToString(), out i1);
+                                DateTime.TryParse(value2.ToString(), out i2);
                                 TimeSpan Date = (i2 - i1);
                                 // TotalHours lets durations of a day or more keep counting hours.
                                 // For example, 26h 5m 30s gives "26:05:30", where the elapsed-time
@@ -444,8 +444,8 @@ namespace Aldabex.PollStudio.DAL
                             if (value1 != null && value2 != null)
                             {
                                 DateTime i1, i2;
-                                bool ii = DateTime.TryParse(value1.ToString(), out i1);
-                                bool ii2 = DateTime.TryParse(value2.ToString(), out i2);
+                                DateTime.TryParse(value1.ToString(), out i1);
+                                DateTime.TryParse(value2.ToString(), out i2);
                                 TimeSpan Date = (i2 - i1);
                                 value = Date.Days + "D:" + Date.Hours + "H:" + Date.Minutes + "M:" + Date.Seconds + "S";
                             }

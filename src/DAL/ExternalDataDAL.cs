@@ -112,7 +112,7 @@ namespace Aldabex.PollStudio.DAL
                             Collection.InsertMany(data);   // Insert imported data
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     BsonDocument filter = new BsonDocument{
                         { "TransId", transId }

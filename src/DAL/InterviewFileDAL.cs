@@ -30,8 +30,7 @@ namespace Aldabex.PollStudio.DAL
 
         public IMongoQueryable<InterviewFile> GetQueryable()
         {
-            var role = Collection.AsQueryable();
-            return role;
+            return Collection.AsQueryable();
         }
 
         public void Save(InterviewFile file)
@@ -91,11 +90,6 @@ namespace Aldabex.PollStudio.DAL
                 Directory.CreateDirectory(_filesDir + "\\RenamedFiles");
             }
            
-            List<FileType> lstFileType = new List<FileType>();
-            lstFileType.Add(new FileType() { Name = "Audio", Extension = "m4a" });
-            lstFileType.Add(new FileType() { Name = "Video", Extension = "m4v" });
-            lstFileType.Add(new FileType() { Name = "Image", Extension = "jpg" });
-
             foreach (var data in lstData)
             {
                 var id = data.SysUid;

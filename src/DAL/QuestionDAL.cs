@@ -158,7 +158,7 @@ namespace Aldabex.PollStudio.DAL
                     Collection.InsertMany(newQuestions);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 BsonDocument filter = new BsonDocument
                 {

@@ -342,10 +342,8 @@ namespace Aldabex.PollStudio.DAL
         }
         public Dictionary<string, string> SaveOrders(string questCode, int uniqueid, string ordering)
         {
-            BsonDocument doc = null;
             BsonDocument doc_k = new BsonDocument();
             Dictionary<string, string> result = new Dictionary<string, string>();
-            List<VariableLabel> sysData = new List<VariableLabel>();
 
             int respId = uniqueid;
             bool isInsert = uniqueid != 0 ? false : true;

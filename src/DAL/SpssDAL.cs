@@ -135,8 +135,8 @@ namespace Aldabex.PollStudio.DAL
 
                         if(tempStart!=null && tempEnd != null)
                         {
-                            var successStart = DateTime.TryParse(tempStart.ToString(), out DateTime StartDT);
-                            var successEnd = DateTime.TryParse(tempEnd.ToString(), out DateTime EndDT);
+                            DateTime.TryParse(tempStart.ToString(), out DateTime StartDT);
+                            DateTime.TryParse(tempEnd.ToString(), out DateTime EndDT);
                             TimeSpan diff = EndDT - StartDT;
                             // For example, a 1 h 5 min 30 s gap gives "0D:1H:5M:30S".
                             value = diff.Days + "D:" + diff.Hours + "H:" + diff.Minutes + "M:" + diff.Seconds+"S";

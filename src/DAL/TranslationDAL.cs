@@ -76,7 +76,7 @@ namespace Aldabex.PollStudio.DAL
                                     && x.Field == "Text"
                                     && x.Code == choice.Code)
                                     .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                                DataRow row = AddTranslationRow(dt, "List", list.Code, "Choice", choice.Code, "Text", choice.Text, texts);
+                                AddTranslationRow(dt, "List", list.Code, "Choice", choice.Code, "Text", choice.Text, texts);
                             }
                         });
                     }
@@ -94,7 +94,7 @@ namespace Aldabex.PollStudio.DAL
                         && x.Field == "Text"
                         && x.Code == q.Code)
                         .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                    DataRow row = AddTranslationRow(dt, null, null, "Question", q.Code, "Text", q.Text, texts);
+                    AddTranslationRow(dt, null, null, "Question", q.Code, "Text", q.Text, texts);
                 }
 
                 //Question Title
@@ -104,7 +104,7 @@ namespace Aldabex.PollStudio.DAL
                         && x.Field == "Title"
                         && x.Code == q.Code)
                         .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                    DataRow row = AddTranslationRow(dt, null, null, "Question", q.Code, "Title", q.GridTitle, texts);
+                    AddTranslationRow(dt, null, null, "Question", q.Code, "Title", q.GridTitle, texts);
                 }
 
                 //Prefix
@@ -114,7 +114,7 @@ namespace Aldabex.PollStudio.DAL
                         && x.Field == "Prefix"
                         && x.Code == q.Code)
                         .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                    DataRow row = AddTranslationRow(dt, null, null, "Question", q.Code, "Prefix", q.Prefix, texts);
+                    AddTranslationRow(dt, null, null, "Question", q.Code, "Prefix", q.Prefix, texts);
                 }
 
                 //Suffix
@@ -124,7 +124,7 @@ namespace Aldabex.PollStudio.DAL
                         && x.Field == "Suffix"
                         && x.Code == q.Code)
                         .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                    DataRow row = AddTranslationRow(dt, null, null, "Question", q.Code, "Suffix", q.Suffix, texts);
+                    AddTranslationRow(dt, null, null, "Question", q.Code, "Suffix", q.Suffix, texts);
                 }
 
                 //Choice
@@ -140,7 +140,7 @@ namespace Aldabex.PollStudio.DAL
                                 && x.Field == "Text"
                                 && x.Code == choice.Code)
                                 .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                            DataRow row = AddTranslationRow(dt, "Question", q.Code, "Choice", choice.Code, "Text", choice.Text, texts);
+                            AddTranslationRow(dt, "Question", q.Code, "Choice", choice.Code, "Text", choice.Text, texts);
                         }
                     });
                 }
@@ -158,7 +158,7 @@ namespace Aldabex.PollStudio.DAL
                                 && x.Field == "Text"
                                 && x.Code == row.Code)
                                 .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                            DataRow r = AddTranslationRow(dt, "Question", q.Code, "Row", row.Code, "Text", row.Text, texts);
+                            AddTranslationRow(dt, "Question", q.Code, "Row", row.Code, "Text", row.Text, texts);
                         }
                     });
                 }
@@ -176,7 +176,7 @@ namespace Aldabex.PollStudio.DAL
                                 && x.Field == "Text"
                                 && x.Code == column.Code)
                                 .Select(x => new KeyValue<string, string> { Key = x.Language, Value = x.Text }).ToList();
-                            DataRow row = AddTranslationRow(dt, "Question", q.Code, "Column", column.Code, "Text", column.Text, texts);
+                            AddTranslationRow(dt, "Question", q.Code, "Column", column.Code, "Text", column.Text, texts);
                         }
                     });
                 }

@@ -444,18 +444,14 @@ namespace Aldabex.PollStudio.DAL
                                 if (quest.Direction == GridQuestionDirectionConst.ROW)
                                 {
                                     string l = obj.Text ?? obj.Code;
-                                    label = l;
-                                    spssLabel = l;
-                                    label = label + " - " + ans.Text;
-                                    spssLabel = spssLabel + "::" + ans.Text;
+                                    label = l + " - " + ans.Text;
+                                    spssLabel = l + "::" + ans.Text;
                                 }
                                 else
                                 {
                                     string l = ans.Text ?? ans.Code;
-                                    label = l;
-                                    spssLabel = l;
-                                    label = label + " - " + obj.Text;
-                                    spssLabel = spssLabel + "::" + obj.Text;
+                                    label = l + " - " + obj.Text;
+                                    spssLabel = l + "::" + obj.Text;
                                 }
                                 // Cells are indexed by the position of the answer, so Cells must
                                 // have at least as many entries as there are answers, or the
@@ -549,9 +545,7 @@ namespace Aldabex.PollStudio.DAL
             }
             catch (Exception ex)
             {
-                var message = "Error while updating schema";
-                CustomException cex = new CustomException(message, ex, _surveyCode);
-                throw cex;
+                throw new CustomException("Error while updating schema", ex, _surveyCode);
 
             }
         }

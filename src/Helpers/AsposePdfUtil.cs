@@ -89,9 +89,6 @@ namespace Aldabex.PollStudio.Helpers
                 // Image resources are 1-based, so Count picks the image just added.
                 Aspose.Pdf.XImage ximage = page.Resources.Images[page.Resources.Images.Count];
 
-                MarginInfo margins = new MarginInfo();
-                margins.Top = 10;
-                margins.Left = 10;
                 page.Contents.Add(new Aspose.Pdf.Operators.Do(ximage.Name));
                 page.Contents.Add(new Aspose.Pdf.Operators.GRestore());
             }

@@ -117,8 +117,7 @@ namespace Aldabex.PollStudio.Helpers
         /// </summary>
         public static T[] ToArray<T>(this BsonDocument doc)
         {
-            var take = doc.Values.Select(x => (T)Convert.ChangeType(x, typeof(T))).ToArray(); 
-            return take;
+            return doc.Values.Select(x => (T)Convert.ChangeType(x, typeof(T))).ToArray();
         }
 
         /// <summary>

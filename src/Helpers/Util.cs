@@ -21,9 +21,7 @@ namespace Aldabex.PollStudio.Helpers
         {
             get
             {
-                string x = System.Configuration.ConfigurationManager.ConnectionStrings["ConString"].ConnectionString;
-
-                return x;
+                return System.Configuration.ConfigurationManager.ConnectionStrings["ConString"].ConnectionString;
             }
         }
 
@@ -134,8 +132,7 @@ namespace Aldabex.PollStudio.Helpers
             cmd.CommandTimeout = 999999999;
 
             Models.DTable dt = new Models.DTable();
-            MySql.Data.MySqlClient.MySqlDataReader dr = null;
-            dr = cmd.ExecuteReader();
+            MySql.Data.MySqlClient.MySqlDataReader dr = cmd.ExecuteReader();
 
             dt.Fields = dr.GetColumns();
             while (dr.Read())

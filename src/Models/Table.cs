@@ -49,10 +49,8 @@ namespace Aldabex.PollStudio.Models
         {
             Dictionary<string, DataPoint> dict = new Dictionary<string, DataPoint>();
             Table[] tbs = new Table[] { this, table2 };
-            int c_B = 0;
             foreach(Table tbl in tbs)
             {
-                c_B = 0;
                 foreach (Banner banner in tbl.Banners)
                 {
                     int c_S = 0;
@@ -68,7 +66,6 @@ namespace Aldabex.PollStudio.Models
                         }
                         c_S++;
                     }
-                    c_B++;
                 }
             }
             Table tab = (Table)this.Clone();
@@ -115,7 +112,6 @@ namespace Aldabex.PollStudio.Models
                         banner.Values.Add(new DataPoint() { Value = 0, Perc = 0 });
                     c_S++;
                 }
-                c_B++;
             }
             return tab;
         }    

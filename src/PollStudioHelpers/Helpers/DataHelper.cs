@@ -423,9 +423,8 @@ namespace PollStudioHelpers.Helpers
             if (variable.ValueLabels == null)
             {
                 var index = 0;
-                foreach (BsonDocument rs in results)
+                foreach (BsonDocument r in results)
                 {
-                    var r = rs;
                     var count = r == null ? 0 : r.GetValue<double>("count");
                     // A null _id means the field was missing and is shown as "No Answer".
                     // GetValue<string> is applied to any _id, so non-string answers depend on how
@@ -482,9 +481,8 @@ namespace PollStudioHelpers.Helpers
             results.Sort();
             var ret = new Dictionary<string, DataPoint>();
             var index = 0;
-            foreach (BsonDocument rs in results)
+            foreach (BsonDocument r in results)
             {
-                var r = rs;
                 var count = r == null ? 0 : r.GetValue<double>("count");
                 var _id = r == null ? "" : (r.GetValue<string>("_id") != null ? r.GetValue<string>("_id") : "Answer");
                 ret.Add(index.ToString(), new DataPoint { Value = count, Label = _id });
@@ -788,9 +786,8 @@ namespace PollStudioHelpers.Helpers
                 // Sorting changes the caller's list in place.
                 crossVarRecords.Sort();
                 var index = 0;
-                foreach (BsonDocument rs in crossVarRecords)
+                foreach (BsonDocument r in crossVarRecords)
                 {
-                    var r = rs;
                     var count = r == null ? 0 : r.GetValue<double>("count");
                     var variablesWithCrossVarGroupedIds = list.Where(x => x["_id"][0].ToString() == crossVarKey).ToList();
                     double cSum = 0;
@@ -1156,8 +1153,7 @@ namespace PollStudioHelpers.Helpers
                     table.Stubs.Add(new Stub {Id = key, Name = dp.Label});
                     table.Banners.ForEach(b =>
                     {
-                        DataPoint dp1 = new DataPoint();
-                        b.Values.Add(dp1);
+                        b.Values.Add(new DataPoint());
                     });
                 }
             }
