@@ -221,11 +221,11 @@ namespace Aldabex.PollStudio.DAL
                             r.TryGetValue("sys_end_device", out BsonValue value2);
                             if (value1 != null && value2 != null)
                             {
-                                DateTime i1, i2;
-                                DateTime.TryParse(value1.ToString(), out i1);
-                                DateTime.TryParse(value2.ToString(), out i2);
-                                TimeSpan Date = (i2 - i1);
-                                value = Date.Days + "D:" + Date.Hours + "H:" + Date.Minutes + "M:" + Date.Seconds + "S";
+                                DateTime start, end;
+                                DateTime.TryParse(value1.ToString(), out start);
+                                DateTime.TryParse(value2.ToString(), out end);
+                                TimeSpan elapsed = (end - start);
+                                value = elapsed.Days + "D:" + elapsed.Hours + "H:" + elapsed.Minutes + "M:" + elapsed.Seconds + "S";
                             }
 
                         }
@@ -235,14 +235,14 @@ namespace Aldabex.PollStudio.DAL
                             r.TryGetValue("sys_end_device", out BsonValue value2);
                             if (value1 != null && value2 != null)
                             {
-                                DateTime i1, i2;
-                                DateTime.TryParse(value1.ToString(), out i1);
-                                DateTime.TryParse(value2.ToString(), out i2);
-                                TimeSpan Date = (i2 - i1);
+                                DateTime start, end;
+                                DateTime.TryParse(value1.ToString(), out start);
+                                DateTime.TryParse(value2.ToString(), out end);
+                                TimeSpan elapsed = (end - start);
                                 // TotalHours lets durations of a day or more keep counting hours.
                                 // For example, 26h 5m 30s gives "26:05:30", where the elapsed-time
                                 // format would give "1D:2H:5M:30S".
-                                value = string.Format("{0:00}:{1:00}:{2:00}", (int)Date.TotalHours, Date.Minutes, Date.Seconds);
+                                value = string.Format("{0:00}:{1:00}:{2:00}", (int)elapsed.TotalHours, elapsed.Minutes, elapsed.Seconds);
                             }
 
                         }
@@ -443,11 +443,11 @@ namespace Aldabex.PollStudio.DAL
                             r.TryGetValue("sys_end_device", out BsonValue value2);
                             if (value1 != null && value2 != null)
                             {
-                                DateTime i1, i2;
-                                DateTime.TryParse(value1.ToString(), out i1);
-                                DateTime.TryParse(value2.ToString(), out i2);
-                                TimeSpan Date = (i2 - i1);
-                                value = Date.Days + "D:" + Date.Hours + "H:" + Date.Minutes + "M:" + Date.Seconds + "S";
+                                DateTime start, end;
+                                DateTime.TryParse(value1.ToString(), out start);
+                                DateTime.TryParse(value2.ToString(), out end);
+                                TimeSpan elapsed = (end - start);
+                                value = elapsed.Days + "D:" + elapsed.Hours + "H:" + elapsed.Minutes + "M:" + elapsed.Seconds + "S";
                             }
 
                         }

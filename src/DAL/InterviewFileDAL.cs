@@ -117,7 +117,7 @@ namespace Aldabex.PollStudio.DAL
 
                     if (_surveyCode == "GleeNoodles")
                     {
-                        List<NameValue> filters = new List<NameValue>()
+                        List<NameValue> cities = new List<NameValue>()
                             {
                                 new NameValue() { Name = "Delhi", Value = "1" },
                                 new NameValue() { Name = "Kanpur", Value = "2" },
@@ -126,7 +126,7 @@ namespace Aldabex.PollStudio.DAL
                                 new NameValue() { Name = "Bangalore", Value = "5" },
                                 new NameValue() { Name = "Chennai", Value = "6" },
                             };
-                        var city = filters.Where(x => x.Value == s3.ToString()).Select(x => x.Name).FirstOrDefault();
+                        var city = cities.Where(x => x.Value == s3.ToString()).Select(x => x.Name).FirstOrDefault();
 
                         if (!string.IsNullOrEmpty(city))
                         {
@@ -179,20 +179,20 @@ namespace Aldabex.PollStudio.DAL
                 var start = fileName.IndexOf("_") + 1;
                 var end = fileName.LastIndexOf("_") - start;
                 var questId = fileName.Substring(start, end);
-                var sysUplid = lstData.Where(x => x.SysRespId == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
+                var sysUid = lstData.Where(x => x.SysRespId == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
                 var syncedDate = lstData.Where(x => x.SysRespId == Convert.ToInt32(respId)).Select(x => x.SyncedDate).FirstOrDefault();
 
                 var type = lstFileType.Where(x => x.Extension == Path.GetExtension(fileName).Substring(1)).Select(x => x.Name).FirstOrDefault();
 
                 if (_surveyCode == "eclipse2")
                 {
-                    sysUplid = lstData.Where(x => Convert.ToInt32(x.IdxRespid) == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
+                    sysUid = lstData.Where(x => Convert.ToInt32(x.IdxRespid) == Convert.ToInt32(respId)).Select(x => x.SysUid).FirstOrDefault();
                 }
 
 
                 if (_surveyCode == "GleeNoodles")
                 {
-                    List<NameValue> filters1 = new List<NameValue>()
+                    List<NameValue> cities = new List<NameValue>()
                             {
                                 new NameValue() { Name = "Delhi", Value = "1" },
                                 new NameValue() { Name = "Kanpur", Value = "2" },
@@ -201,19 +201,19 @@ namespace Aldabex.PollStudio.DAL
                                 new NameValue() { Name = "Bangalore", Value = "5" },
                                 new NameValue() { Name = "Chennai", Value = "6" },
                             };
-                    filters1.ForEach(x =>
+                    cities.ForEach(x =>
                     {
                         questId = questId.Replace("_" + x.Name, "");
                     });
                 }
 
-                if (!string.IsNullOrEmpty(sysUplid))
+                if (!string.IsNullOrEmpty(sysUid))
                     files.Add(new InterviewFile()
                     {
                         Name = fileName,
                         RespId = Convert.ToInt32(respId),
                         Type = type,
-                        UId = sysUplid,
+                        UId = sysUid,
                         QuestCode = questId,
                         SyncedDate = syncedDate,
                         SyncedDateDisplay = syncedDate.ToString("dd-MM-yyyy HH:mm:ss")

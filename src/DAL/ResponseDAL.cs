@@ -790,9 +790,9 @@ namespace Aldabex.PollStudio.DAL
                             else
                             {
                                 string varPart = q.Direction == GridQuestionDirectionConst.ROW ? "_r" + obj.Code + "_" : "_c" + obj.Code;
-                                var cellAnswres = answers.Where(x => q.Direction == GridQuestionDirectionConst.ROW ? x.Name.Contains(varPart) : x.Name.EndsWith(varPart));
+                                var cellAnswers = answers.Where(x => q.Direction == GridQuestionDirectionConst.ROW ? x.Name.Contains(varPart) : x.Name.EndsWith(varPart));
                                 obj.Cells = new List<Cell>();
-                                foreach (var cellAnswer in cellAnswres)
+                                foreach (var cellAnswer in cellAnswers)
                                 {
                                     var cellAnswerStr = cellAnswer.Name;
                                     var cellCode = cellAnswerStr.Replace(q.Code, "").Replace(varPart, "").Replace("_", "").Replace("r", "").Replace("c", "");

@@ -74,10 +74,10 @@ namespace Aldabex.PollStudio.DAL
             List<VariableLabel> list = GetList();
 
             var varLabelDict = new Dictionary<string, VariableLabel>();
-            foreach (var questionoption in list)
+            foreach (var variable in list)
             {
                 // Add throws when two stored variables share a Name.
-                varLabelDict.Add(questionoption.Name, questionoption);
+                varLabelDict.Add(variable.Name, variable);
             }
             return varLabelDict;
         }
@@ -443,15 +443,15 @@ namespace Aldabex.PollStudio.DAL
                                 var type = GetVariableType(obj.Type, obj.Mode);
                                 if (quest.Direction == GridQuestionDirectionConst.ROW)
                                 {
-                                    string l = obj.Text ?? obj.Code;
-                                    label = l + " - " + ans.Text;
-                                    spssLabel = l + "::" + ans.Text;
+                                    string text = obj.Text ?? obj.Code;
+                                    label = text + " - " + ans.Text;
+                                    spssLabel = text + "::" + ans.Text;
                                 }
                                 else
                                 {
-                                    string l = ans.Text ?? ans.Code;
-                                    label = l + " - " + obj.Text;
-                                    spssLabel = l + "::" + obj.Text;
+                                    string text = ans.Text ?? ans.Code;
+                                    label = text + " - " + obj.Text;
+                                    spssLabel = text + "::" + obj.Text;
                                 }
                                 // Cells are indexed by the position of the answer, so Cells must
                                 // have at least as many entries as there are answers, or the

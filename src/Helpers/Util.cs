@@ -278,30 +278,30 @@ namespace Aldabex.PollStudio.Helpers
             // Decoding happens before splitting, so an encoded ';' or ':' inside a value acts as a
             // separator.
             filters = HttpUtility.UrlDecode(filters);
-            var fs = new Dictionary<string, string>();
+            var result = new Dictionary<string, string>();
 
 
-            var ffs = filters.Split(';').Select(x => x.Trim());
-            foreach (var ff in ffs)
+            var entries = filters.Split(';').Select(x => x.Trim());
+            foreach (var entry in entries)
             {
-                var fff = ff.Split(':').Select(x => x.Trim()).ToArray();
+                var parts = entry.Split(':').Select(x => x.Trim()).ToArray();
                 // Entries with a blank key or value, or without a colon, are skipped. The checks
                 // come first, so a blank entry or a lone name never reaches the value index.
-                if (fff[0] != "" && fff.Length > 1 && fff[1] != "")
+                if (parts[0] != "" && parts.Length > 1 && parts[1] != "")
                 {
                     // With no include list, every field is kept. Otherwise only exact,
                     // case-sensitive key matches are kept.
-                    if (includeFilters == null || includeFilters.Length == 0 || includeFilters.Contains(fff[0]))
+                    if (includeFilters == null || includeFilters.Length == 0 || includeFilters.Contains(parts[0]))
                     {
                         // A value containing one colon is rejoined. For example, "t:10:30" gives t
                         // = "10:30". Any pieces after the third are dropped.
-                        if (fff.Count() > 2) fff[1] += ":" + fff[2];
+                        if (parts.Count() > 2) parts[1] += ":" + parts[2];
                         // A repeated key makes Add throw an ArgumentException.
-                        fs.Add(fff[0], fff[1]);
+                        result.Add(parts[0], parts[1]);
                     }
                 }
             }
-            return fs;
+            return result;
         }
 
     }

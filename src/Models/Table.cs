@@ -48,23 +48,23 @@ namespace Aldabex.PollStudio.Models
         public Table Merge(Table table2)
         {
             Dictionary<string, DataPoint> dict = new Dictionary<string, DataPoint>();
-            Table[] tbs = new Table[] { this, table2 };
-            foreach(Table tbl in tbs)
+            Table[] tables = new Table[] { this, table2 };
+            foreach(Table tbl in tables)
             {
                 foreach (Banner banner in tbl.Banners)
                 {
-                    int c_S = 0;
+                    int stubIndex = 0;
                     foreach (Stub stub in tbl.Stubs)
                     {
                         // Example: banner " Male" and stub "Yes" give the key "B$male_S$yes".
-                        var foo = "B$" + banner.Name.ToLower().Trim() + "_S$" + stub.Name.ToLower().Trim();
-                        if (!dict.ContainsKey(foo))
+                        var key = "B$" + banner.Name.ToLower().Trim() + "_S$" + stub.Name.ToLower().Trim();
+                        if (!dict.ContainsKey(key))
                         {
                             // Requires banner.Values to have at least as many entries as
                             // tbl.Stubs, or this index throws.
-                            dict[foo] = banner.Values[c_S];
+                            dict[key] = banner.Values[stubIndex];
                         }
-                        c_S++;
+                        stubIndex++;
                     }
                 }
             }
@@ -75,8 +75,8 @@ namespace Aldabex.PollStudio.Models
             foreach (Stub stub in table2.Stubs)
             {
                 // Names match as the cell keys do, ignoring case and outer spaces.
-                var tmp = tab.Stubs.Find(x => x.Name.ToLower().Trim() == stub.Name.ToLower().Trim());
-                if (tmp == null)
+                var existing = tab.Stubs.Find(x => x.Name.ToLower().Trim() == stub.Name.ToLower().Trim());
+                if (existing == null)
                 {
                     // Only the identity is copied; this stub's cells come from the dictionary
                     // below.
@@ -86,8 +86,8 @@ namespace Aldabex.PollStudio.Models
 
             foreach (Banner banner in table2.Banners)
             {
-                var tmp = tab.Banners.Find(x => x.Name.ToLower().Trim() == banner.Name.ToLower().Trim());
-                if (tmp == null)
+                var existing = tab.Banners.Find(x => x.Name.ToLower().Trim() == banner.Name.ToLower().Trim());
+                if (existing == null)
                 {
                     // New banners start with empty Values and are filled in the loop below.
                     tab.Banners.Add(new Banner() { Id = banner.Id, Name = banner.Name, Color = banner.Color });
@@ -95,22 +95,22 @@ namespace Aldabex.PollStudio.Models
             }
             foreach (Banner banner in tab.Banners)
             {
-                int c_S = 0;
+                int stubIndex = 0;
                 foreach (Stub stub in tab.Stubs)
                 {
-                    var foo = "B$" + banner.Name.ToLower().Trim() + "_S$" + stub.Name.ToLower().Trim();
+                    var key = "B$" + banner.Name.ToLower().Trim() + "_S$" + stub.Name.ToLower().Trim();
                     // Missing cells are padded with zero so every banner ends up with one value
                     // per stub.
-                    if (dict.ContainsKey(foo))
+                    if (dict.ContainsKey(key))
                     {
-                        if (banner.Values.Count > c_S)
-                            banner.Values[c_S] = dict[foo];
+                        if (banner.Values.Count > stubIndex)
+                            banner.Values[stubIndex] = dict[key];
                         else
-                            banner.Values.Add(dict[foo]);
+                            banner.Values.Add(dict[key]);
                     }                        
-                    if (banner.Values.Count <= c_S)
+                    if (banner.Values.Count <= stubIndex)
                         banner.Values.Add(new DataPoint() { Value = 0, Perc = 0 });
-                    c_S++;
+                    stubIndex++;
                 }
             }
             return tab;
