@@ -152,7 +152,7 @@ namespace Aldabex.PollStudio.Models
         /// cause passed to the constructor, so code that holds the object as a plain Exception
         /// sees it too.
         /// </summary>
-        public Exception InnerException { get; set; }
+        public new Exception InnerException { get; set; }
         public string Reference { get; set; }
 
         public CustomException()
