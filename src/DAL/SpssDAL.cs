@@ -184,7 +184,7 @@ namespace Aldabex.PollStudio.DAL
             }
 
             SpssLib.DataReader.SpssOptions options = new SpssLib.DataReader.SpssOptions();
-            var spssFilePath = Aldabex.PollStudio.Helpers.FileUtil.AppendTimeStamp(SurveyCode + "-" + type + ".sav");
+            var spssFilePath = FileUtil.AppendTimeStamp(SurveyCode + "-" + type + ".sav");
 
             var path = "";
             // Any code that contains one of these substrings goes to that fixed folder.
@@ -310,11 +310,11 @@ namespace Aldabex.PollStudio.DAL
 
         public string DownloadLabeledExcel(List<BsonDocument> data, string type = null, bool value = false)
         {
-            string excelFile = Aldabex.PollStudio.Helpers.FileUtil.AppendTimeStamp(SurveyCode + "-ValueLabelData-" + type + ".xlsx");
+            string excelFile = FileUtil.AppendTimeStamp(SurveyCode + "-ValueLabelData-" + type + ".xlsx");
             // value = true exports raw codes under a different file name; false exports answer
             // labels.
             if (value)
-                excelFile = Aldabex.PollStudio.Helpers.FileUtil.AppendTimeStamp(SurveyCode + "-" + type + ".xlsx");
+                excelFile = FileUtil.AppendTimeStamp(SurveyCode + "-" + type + ".xlsx");
 
             // The .sav is written first and read back, so the sheet shows exactly the names and
             // labels stored in it.
@@ -360,7 +360,7 @@ namespace Aldabex.PollStudio.DAL
             // template rows instead of writing a header row.
             if(SurveyCode.Contains("lorronex"))
             {
-                pathFull = Aldabex.PollStudio.Helpers.FileUtil.GetProjectDir(SurveyCode) + "\\" + SurveyCode + ".xlsx";
+                pathFull = FileUtil.GetProjectDir(SurveyCode) + "\\" + SurveyCode + ".xlsx";
                 workbook = new Workbook(pathFull);          
             }
 
